@@ -21,15 +21,15 @@ public static class CastCrypto
 
     /// <summary>
     /// Вычислить полный IV для конкретного кадра: маска сессии XOR идентификатор кадра
-    /// в младших 4 байтах (big-endian).
+    /// в байтах 8-11 (big-endian), как его считают приёмники Cast.
     /// </summary>
     public static byte[] ComputeFrameIv(byte[] baseIvMask, uint frameId)
     {
         var iv = (byte[])baseIvMask.Clone();
-        iv[12] ^= (byte)(frameId >> 24);
-        iv[13] ^= (byte)(frameId >> 16);
-        iv[14] ^= (byte)(frameId >> 8);
-        iv[15] ^= (byte)(frameId);
+        iv[8] ^= (byte)(frameId >> 24);
+        iv[9] ^= (byte)(frameId >> 16);
+        iv[10] ^= (byte)(frameId >> 8);
+        iv[11] ^= (byte)(frameId);
         return iv;
     }
 

@@ -24,6 +24,8 @@ namespace Sellelix.Core
         /// </summary>
         public const int ProtocolVersionCastV2 = 0;
 
+        public const CastPayloadType PayloadTypeString = CastPayloadType.String;
+
         public static CastMessage CreateString(string sourceId, string destinationId,
                                                 string ns, string jsonPayload) =>
             new()

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace Sellelix.Core;
 
 /// <summary>Схема sellelix.local — внутренние страницы браузера (аналог chrome://).</summary>
