@@ -16,7 +16,7 @@ public sealed class LanlavexAccount {
     /// Single shared instance so all callers observe the same session and the same token lock.
     /// </summary>
     public static LanlavexAccount Instance { get; } = new();
-    public const string BaseUrl = "https://web.lanlavex.ru";
+    public static string BaseUrl { get; set; } = "https://web.lanlavex.ru";
 
     // Один общий долгоживущий HttpClient для всех запросов аккаунта.
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(25) };

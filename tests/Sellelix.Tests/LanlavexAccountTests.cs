@@ -1,0 +1,94 @@
+using System.IO;
+using System.Net.Http;
+using System.Text.Json.Nodes;
+using Sellelix.Core;
+using Sellelix.Stubs;
+using Xunit;
+
+namespace Sellelix.Tests;
+
+/// <summary>
+/// The LANLAVEX stand-in for the whole collection: LanlavexAccount.Instance is one per process, so every test that
+/// signs in runs in this collection, against this server, with AppPaths.Root in a temp folder.
+/// </summary>
+public sealed class LanlavexFixture : IDisposable
+{
+    private static readonly HttpClient Browser = new();
+    public LanlavexServer Server { get; } = new();
+
+    public LanlavexFixture()
+    {
+        AppPaths.Root = Directory.CreateTempSubdirectory("sellelix-").FullName;
+        LanlavexAccount.BaseUrl = Server.BaseUrl;
+    }
+
+    /// <summary>Signs in as the app does; the "tab" is a GET that follows the sign-in page's redirect.</summary>
+    public Task<string?> SignInAsync() =>
+        LanlavexAccount.Instance.LoginAsync(url => _ = Browser.GetAsync(url), () => { }, CancellationToken.None);
+
+    public void Dispose() => Server.Dispose();
+}
+
+[CollectionDefinition("LANLAVEX")]
+public sealed class LanlavexCollection : ICollectionFixture<LanlavexFixture>;
+
+[Collection("LANLAVEX")]
+public sealed class LanlavexAccountTests(LanlavexFixture f)
+{
+    private static LanlavexAccount Account => LanlavexAccount.Instance;
+
+    [Fact]
+    public async Task SignIn_EndsWithTheSyncKeyTheServerSealed()
+    {
+        Assert.Null(await f.SignInAsync());
+
+        Assert.True(Account.SignedIn);
+        Assert.Equal(LanlavexCrypto.ToB64Url(f.Server.SyncKey), Account.SyncKey);
+        Assert.Equal("tester", Account.User!.Login);
+        Assert.Equal(f.Server.BaseUrl + "/avatars/tester.png", Account.User.AvatarUrl);
+    }
+
+    [Fact]
+    public async Task ExpiredAccessToken_IsRefreshedOnceAndTheProfileComesDown()
+    {
+        Assert.Null(await f.SignInAsync());
+        int refreshes = f.Server.Refreshes;
+        f.Server.ExpireAccessTokens();
+        f.Server.Nickname = "Новый ник";
+        int changed = 0;
+        EventHandler count = (_, _) => changed++;
+        Account.Changed += count;
+        try { await Account.RefreshUserAsync(); }
+        finally { Account.Changed -= count; f.Server.Nickname = "Тестер"; }
+
+        Assert.Equal(refreshes + 1, f.Server.Refreshes);
+        Assert.Equal(1, changed);
+        Assert.Equal("Новый ник", Account.User!.Nickname);
+        Assert.True(Account.SignedIn);
+    }
+
+    [Fact]
+    public async Task SignOut_RevokesTheRefreshTokenAndForgetsTheSession()
+    {
+        Assert.Null(await f.SignInAsync());
+        int revoked = f.Server.Revoked.Count;
+
+        await Account.SignOutAsync();
+
+        Assert.Equal(revoked + 1, f.Server.Revoked.Count);
+        Assert.False(Account.SignedIn);
+        Assert.Equal("", Account.SyncKey);
+    }
+
+    [Fact]
+    public async Task GamesCatalog_ComesDownAndIsCached()
+    {
+        f.Server.Games = [new JsonObject { ["name"] = "Мир танков", ["exes"] = new JsonArray("WorldOfTanks.exe"), ["pathHints"] = new JsonArray() }];
+        Assert.Null(await f.SignInAsync());
+
+        await GameCatalog.RefreshAsync();
+
+        Assert.Equal("Мир танков", GameCatalog.Find("WorldOfTanks", @"D:\Games\WoT\WorldOfTanks.exe"));
+        Assert.True(File.Exists(Path.Combine(AppPaths.Root, "games-catalog.json")));
+    }
+}
