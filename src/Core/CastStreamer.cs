@@ -67,6 +67,8 @@ public sealed class CastStreamer : IAsyncDisposable
 
         _cts = new CancellationTokenSource();
         _frameSource = frameSource;
+        // Each cast has new SSRCs, so the sender-report counters start again.
+        _videoPacketCount = _videoOctetCount = _lastVideoRtpTimestamp = _audioPacketCount = _audioOctetCount = _lastAudioRtpTimestamp = 0;
 
         var settings = System.Windows.Application.Current is App app ? App.Settings : new SellelixSettings();
         settings.LastCastDeviceId = device.Id;

@@ -39,8 +39,8 @@ namespace Sellelix.Core
             _tab.IsCasting = true;
             _tab.KeepAwake = true; // wake lock: каст — явное действие, экран не гаснет
             _cts = new CancellationTokenSource();
-            // The loop runs on the thread pool. Only the capture call itself hops to the UI
-            // thread.
+            // The loop runs on the thread pool. Only reading Core and the capture call hop to the
+            // UI thread.
             _loopTask = Task.Run(() => CaptureLoopAsync(_cts.Token));
             return Task.CompletedTask;
         }
@@ -67,7 +67,7 @@ namespace Sellelix.Core
                 var loopStart = Environment.TickCount64;
                 try
                 {
-                    var core = _tab.Core;
+                    var core = await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => _tab.Core).Task.ConfigureAwait(false);
                     if (core != null)
                     {
                         using var ms = new MemoryStream();

@@ -35,7 +35,7 @@ namespace Sellelix.Core
         private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
 
         [DllImport("user32.dll")]
-        private static extern IntPtr GetDC(IntPtr hWnd);
+        private static extern IntPtr GetWindowDC(IntPtr hWnd);
 
         [DllImport("user32.dll")]
         private static extern int ReleaseDC(IntPtr hWnd, IntPtr hDC);
@@ -158,7 +158,8 @@ namespace Sellelix.Core
             int winHeight = rect.Bottom - rect.Top;
             if (winWidth <= 0 || winHeight <= 0) return false;
 
-            IntPtr hdcSrc = GetDC(hwnd);
+            // The window DC covers the same rectangle as GetWindowRect.
+            IntPtr hdcSrc = GetWindowDC(hwnd);
             if (hdcSrc == IntPtr.Zero) return false;
             IntPtr hdcMem = CreateCompatibleDC(hdcSrc);
             IntPtr hbmp = CreateCompatibleBitmap(hdcSrc, targetWidth, targetHeight);

@@ -17,8 +17,8 @@ namespace Sellelix.UI;
 public sealed class CastDialog : Window
 {
     /// <summary>
-    /// Set only by the cast button or a double-click on a device row. It stays null when the dialog
-    /// is closed any other way, including through the stop button.
+    /// Set only by the cast button, a double-click on a device row or the Miracast button. It stays
+    /// null when the dialog is closed any other way, including through the stop button.
     /// </summary>
     public CastChoice? Result { get; private set; }
 
@@ -109,8 +109,9 @@ public sealed class CastDialog : Window
         };
         escapeButton.Click += (_, _) =>
         {
-            CastService.OpenConnectPane();
-            _hint.Text = "Открыта системная панель Windows «Подключить». Выберите телевизор в ней.";
+            // Cast_Click opens the Connect pane itself when no second screen is there yet.
+            Result = new CastChoice(_selectedTab, _selectedWindow, null, true);
+            DialogResult = true;
         };
 
         var root = new DockPanel { Margin = new Thickness(22, 16, 22, 16), LastChildFill = true };

@@ -66,7 +66,7 @@ public partial class MainWindow : Window
                 {
                     await Tabs.ActivateAsync(choice.Tab);
                     _castTab = choice.Tab;
-                    choice.Tab.KeepAwake = true;
+                    _castKeepAwake = choice.Tab.KeepAwake; choice.Tab.KeepAwake = true;
                     choice.Tab.IsCasting = true;
                     sourceTitle = string.IsNullOrWhiteSpace(choice.Tab.Title) ? choice.Tab.Url : choice.Tab.Title;
                     await CastService.Streamer.StartTabCastAsync(choice.Tab, choice.Device);
@@ -82,9 +82,11 @@ public partial class MainWindow : Window
                 CastService.Streamer.Stopped += OnStreamerStopped;
                 PipButton.ToolTip = "Трансляция на " + devName + " (нажмите для остановки)";
                 PipButton.Background = (Brush)Application.Current.FindResource("GoldSoftBrush");
-                ShowInfo($"Идёт трансляция «{sourceTitle}» на {devName}.",
-                    ("Остановить", StopCast), ("Громкость -", () => _ = CastService.Streamer.SetVolumeAsync(Math.Max(0, CastService.Streamer.Volume - 0.1))),
-                    ("Громкость +", () => _ = CastService.Streamer.SetVolumeAsync(Math.Min(1, CastService.Streamer.Volume + 0.1))));
+                // The volume buttons show the bar again, so it stays up for the next press.
+                void CastInfo() => ShowInfo($"Идёт трансляция «{sourceTitle}» на {devName}.",
+                    ("Остановить", StopCast), ("Громкость -", () => { _ = CastService.Streamer.SetVolumeAsync(Math.Max(0, CastService.Streamer.Volume - 0.1)); CastInfo(); }),
+                    ("Громкость +", () => { _ = CastService.Streamer.SetVolumeAsync(Math.Min(1, CastService.Streamer.Volume + 0.1)); CastInfo(); }));
+                CastInfo();
             }
             catch (Exception ex)
             {
@@ -171,7 +173,7 @@ public partial class MainWindow : Window
         var view = tab.View;
         if (view == null) throw new InvalidOperationException("страница не загрузилась");
         _castTab = tab;
-        tab.KeepAwake = true;
+        _castKeepAwake = tab.KeepAwake; tab.KeepAwake = true;
         tab.IsCasting = true;
         // The WebView can have only one visual parent, so it is removed from the main host before
         // it is added to the cast window.
@@ -200,6 +202,9 @@ public partial class MainWindow : Window
                 StopCast();
         });
 
+    // The tab's own keep-awake pin from before the cast, put back when the cast stops.
+    private bool _castKeepAwake;
+
     private void StopCast()
     {
         CastService.Streamer.Stopped -= OnStreamerStopped;
@@ -214,7 +219,7 @@ public partial class MainWindow : Window
         {
             _castTab = null;
             tab.IsCasting = false;
-            tab.KeepAwake = false;
+            tab.KeepAwake = _castKeepAwake;
             // вкладка возвращается на главный экран
             if (tab.View is { } view && win != null && win.Host.Children.Contains(view))
             {
