@@ -39,13 +39,17 @@ public static class CastService
     [DllImport("user32.dll")] private static extern bool GetWindowPlacement(nint hwnd, ref WINDOWPLACEMENT placement);
     [DllImport("user32.dll")] private static extern bool SetWindowPlacement(nint hwnd, ref WINDOWPLACEMENT placement);
     [DllImport("user32.dll")] private static extern bool ShowWindow(nint hwnd, int cmd);
+    [DllImport("dwmapi.dll")] private static extern int DwmGetWindowAttribute(nint hwnd, int attr, out int value, int size);
     [DllImport("user32.dll")] private static extern int SetDisplayConfig(uint pathCount, nint paths, uint modeCount, nint modes, uint flags);
 
-    private const int SW_MAXIMIZE = 3, SW_RESTORE = 9;
+    private const int SW_MAXIMIZE = 3, SW_RESTORE = 9, DWMWA_CLOAKED = 14;
     private const uint SWP_NOZORDER = 0x4;
     private const uint SDC_TOPOLOGY_EXTEND = 0x4, SDC_APPLY = 0x80;
 
-    /// <summary>Visible top-level windows with a title, except this app's own and the desktop.</summary>
+    /// <summary>
+    /// Visible top-level windows with a title, except this app's own and the desktop. Cloaked
+    /// windows (suspended store apps, other virtual desktops) count as hidden.
+    /// </summary>
     public static IEnumerable<WindowInfo> ListWindows()
     {
         var list = new List<WindowInfo>();
@@ -54,6 +58,7 @@ public static class CastService
         EnumWindows((hwnd, _) =>
         {
             if (hwnd == shell || !IsWindowVisible(hwnd)) return true;
+            if (DwmGetWindowAttribute(hwnd, DWMWA_CLOAKED, out int cloaked, sizeof(int)) == 0 && cloaked != 0) return true;
             string title = Native.GetTitle(hwnd);
             Native.GetWindowThreadProcessId(hwnd, out uint pid);
             if (title.Length == 0 || pid == self) return true;

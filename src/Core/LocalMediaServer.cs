@@ -69,10 +69,10 @@ public sealed class LocalMediaServer : IAsyncDisposable
 
     private async Task ServeAsync(TcpClient client, CancellationToken ct)
     {
-        using var _ = client;
+        using var connection = client;
         try
         {
-            var stream = client.GetStream();
+            var stream = connection.GetStream();
             // The request is read up to the blank line and otherwise ignored: every path gets the stream.
             var buf = new byte[4096];
             int read = 0;
@@ -113,6 +113,5 @@ public sealed class LocalMediaServer : IAsyncDisposable
         _cts.Cancel();
         _listener?.Stop();
         if (_acceptTask != null) await _acceptTask.ConfigureAwait(false);
-        _cts.Dispose();
     }
 }

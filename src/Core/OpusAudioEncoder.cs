@@ -20,7 +20,7 @@ public sealed class OpusAudioEncoder : IDisposable
     private int _pendingCount;                   // interleaved samples waiting in _pending
     private readonly byte[] _packet = new byte[1275];
 
-    public OpusAudioEncoder(int bitrateBps = 128000, int sampleRate = 48000, int channels = 2)
+    public OpusAudioEncoder(int bitrateBps, int sampleRate = 48000, int channels = 2)
     {
         _sampleRate = sampleRate;
         _channels = channels;
