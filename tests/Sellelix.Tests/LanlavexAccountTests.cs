@@ -8,32 +8,30 @@ using Xunit;
 namespace Sellelix.Tests;
 
 /// <summary>
-/// The LANLAVEX stand-in for the whole collection: LanlavexAccount.Instance is one per process, so every test that
-/// signs in runs in this collection, against this server, with AppPaths.Root in a temp folder.
+/// The LANLAVEX stand-in for one test class, with LanlavexAccount.BaseUrl pointed at it. LanlavexAccount.Instance
+/// is one per process and GameCatalog reads it, so the classes using this run in the "AppPaths" collection and
+/// the account is signed out again when they end.
 /// </summary>
 public sealed class LanlavexFixture : IDisposable
 {
     private static readonly HttpClient Browser = new();
     public LanlavexServer Server { get; } = new();
 
-    public LanlavexFixture()
-    {
-        AppPaths.Root = Directory.CreateTempSubdirectory("sellelix-").FullName;
-        LanlavexAccount.BaseUrl = Server.BaseUrl;
-    }
+    public LanlavexFixture() => LanlavexAccount.BaseUrl = Server.BaseUrl;
 
     /// <summary>Signs in as the app does; the "tab" is a GET that follows the sign-in page's redirect.</summary>
     public Task<string?> SignInAsync() =>
         LanlavexAccount.Instance.LoginAsync(url => _ = Browser.GetAsync(url), () => { }, CancellationToken.None);
 
-    public void Dispose() => Server.Dispose();
+    public void Dispose()
+    {
+        LanlavexAccount.Instance.Forget();
+        Server.Dispose();
+    }
 }
 
-[CollectionDefinition("LANLAVEX")]
-public sealed class LanlavexCollection : ICollectionFixture<LanlavexFixture>;
-
-[Collection("LANLAVEX")]
-public sealed class LanlavexAccountTests(LanlavexFixture f)
+[Collection("AppPaths")]
+public sealed class LanlavexAccountTests(LanlavexFixture f) : TempAppRoot, IClassFixture<LanlavexFixture>
 {
     private static LanlavexAccount Account => LanlavexAccount.Instance;
 
