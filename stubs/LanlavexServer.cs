@@ -24,19 +24,17 @@ public sealed class LanlavexServer : IDisposable
     private readonly ConcurrentDictionary<string, bool> _refresh = new();
     private readonly ConcurrentDictionary<string, DateTime> _access = new();
     private readonly object _syncLock = new();
+    private long _version;
+    private string? _blob;
 
     public string BaseUrl { get; }
     /// <summary>The account's 32-byte sync key, sealed to the device key at every sign-in.</summary>
     public byte[] SyncKey { get; } = RandomNumberGenerator.GetBytes(32);
-    public string Login { get; set; } = "tester";
     public string Nickname { get; set; } = "Тестер";
-    public string AvatarPath { get; set; } = "/avatars/tester.png";
     /// <summary>Seconds an access token lives (the token reply's expiresIn).</summary>
     public int ExpiresIn { get; set; } = 900;
     /// <summary>The games catalog as served: {name, exes[], pathHints[]} objects.</summary>
     public JsonArray Games { get; set; } = [];
-    public long Version { get; private set; }
-    public string? Blob { get; private set; }
     /// <summary>Refresh tokens the client sent to the revoke endpoint.</summary>
     public ConcurrentQueue<string> Revoked { get; } = new();
     public int Refreshes => _refreshes;
@@ -167,7 +165,7 @@ public sealed class LanlavexServer : IDisposable
 
     private JsonObject User() => new()
     {
-        ["id"] = "1", ["login"] = Login, ["nickname"] = Nickname, ["avatarUrl"] = AvatarPath,
+        ["id"] = "1", ["login"] = "tester", ["nickname"] = Nickname, ["avatarUrl"] = "/avatars/tester.png",
     };
 
     /// <summary>
@@ -196,9 +194,9 @@ public sealed class LanlavexServer : IDisposable
     private (int, JsonNode?) SyncGet(string? since)
     {
         lock (_syncLock)
-            return since != null && long.TryParse(since, out long v) && v == Version
+            return since != null && long.TryParse(since, out long v) && v == _version
                 ? (304, null)
-                : (200, new JsonObject { ["version"] = Version, ["blob"] = Blob });
+                : (200, new JsonObject { ["version"] = _version, ["blob"] = _blob });
     }
 
     private (int, JsonNode?) SyncPut(JsonNode body)
@@ -209,10 +207,10 @@ public sealed class LanlavexServer : IDisposable
         lock (_syncLock)
         {
             // Only a writer that saw the current version may write; others get the current data.
-            if ((long?)body["ifVersion"] != Version)
-                return (409, new JsonObject { ["version"] = Version, ["blob"] = Blob });
-            Blob = blob;
-            return (200, new JsonObject { ["version"] = ++Version });
+            if ((long?)body["ifVersion"] != _version)
+                return (409, new JsonObject { ["version"] = _version, ["blob"] = _blob });
+            _blob = blob;
+            return (200, new JsonObject { ["version"] = ++_version });
         }
     }
 
