@@ -56,7 +56,7 @@ public partial class App : Application
         // command-line modes
         if (e.Args.Contains("--install"))
         {
-            SystemIntegration.InstallSelf(quiet: true);
+            SystemIntegration.InstallSelf(launch: false);
             Shutdown();
             return;
         }
@@ -108,7 +108,7 @@ public partial class App : Application
             }
         }
 
-        var win = new MainWindow(url, startHidden: tray, restoredSession: false);
+        var win = new MainWindow(url, startHidden: tray);
         MainWindow = win;
         win.Show();
 

@@ -105,7 +105,7 @@ public sealed class LanlavexAccount {
 
     // Вход открывает страницу LANLAVEX, ждёт возврат с кодом и меняет его на
     // refresh-токен. Возвращает null при успехе, иначе — причина по-человечески.
-    public async Task<string?> LoginAsync(Action<string> openPage, Action closePage, CancellationToken ct) {
+    public async Task<string?> LoginAsync(Action<string> openPage, Action closePage, CancellationToken ct = default) {
         // 48 random bytes give a 64-character base64url verifier; the challenge is the base64url
         // SHA-256 of those ASCII characters, as S256 requires.
         string verifier = LanlavexCrypto.ToB64Url(RandomNumberGenerator.GetBytes(48));

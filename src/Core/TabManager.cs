@@ -351,7 +351,7 @@ public sealed class TabManager : ObservableObject
         // change. The active tab is skipped, since ActivateAsync hides it.
         foreach (var t in Tabs.Where(t => !GlobalPin(t) && t.SpaceId == old!.Id && !ReferenceEquals(t, Active)).ToList())
             if (App.Settings.SleepOnSpaceSwitch || t.UsageScore() < 2.0)
-                _ = t.SleepAsync(showCover: false);
+                _ = t.SleepAsync();
 
         var pick = Tabs.Where(t => t.SpaceId == s.Id)
                        .OrderByDescending(t => t.LastActive)

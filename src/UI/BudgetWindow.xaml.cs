@@ -110,7 +110,7 @@ public partial class BudgetWindow : Window
     async void SleepAll_Click(object sender, RoutedEventArgs e)
     {
         foreach (var t in Tabs.Tabs.ToList())
-            await t.SleepAsync(byUser: false, chooseAuto: false);
+            await t.SleepAsync();
     }
 
     void Governor_PropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)

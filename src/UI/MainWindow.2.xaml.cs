@@ -339,7 +339,7 @@ public partial class MainWindow : Window
 			if (_startHidden)
 			{
 				Hide();
-				Governor.SetMinimizedAsync(minimized: true);
+				Governor.SetMinimizedAsync(true);
 			}
 			_updateCheckTimer = new DispatcherTimer
 			{

@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                 // in the background and keep title, pin and space.
                 foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
                 {
-                    primary.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pin: tb.IsPinned, spaceId: tb.SpaceId);
+                    primary.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pinned: tb.IsPinned, spaceId: tb.SpaceId);
                 }
             }
         }
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             next._isSecondary = false;
             foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
             {
-                next.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pin: tb.IsPinned, spaceId: tb.SpaceId);
+                next.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pinned: tb.IsPinned, spaceId: tb.SpaceId);
             }
         }
 

@@ -100,7 +100,7 @@ public partial class MainWindow : Window
     {
         if (sender is not FrameworkElement el || el.Tag is not BrowserTab tab) return;
         // Вкладка активируется любой кнопкой мыши.
-        Tabs.ActivateAsync(tab, save: true);
+        Tabs.ActivateAsync(tab);
 
         if (e.ChangedButton == MouseButton.Left &&
             e.OriginalSource is not Button)   // клик по крестику не запускает перетаскивание
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             else if (Tabs.Tabs.Count > 1)
             {
                 // Единственную вкладку в новое окно не выносим
-                var second = new MainWindow(drag.Url, activateTab: false, suppressRestore: true)
+                var second = new MainWindow(drag.Url, isSecondary: true)
                 {
                     WindowStartupLocation = WindowStartupLocation.Manual,
                     Left = Math.Max(0, screenPt.X - 120),
@@ -466,16 +466,16 @@ public partial class MainWindow : Window
     private void ShowTabMenu(BrowserTab tab, FrameworkElement anchor)
     {
         var menu = new ContextMenu();
-        menu.Items.Add(Item(tab.IsPinned ? "Открепить вкладку" : "Закрепить вкладку", () => Tabs.TogglePin(tab)));
+        menu.Items.Add(Item(tab.IsPinned ? "Открепить вкладку" : "Закрепить вкладку", () => Tabs.SetPinned(tab, !tab.IsPinned)));
         menu.Items.Add(Item(tab.IsMuted ? "Включить звук" : "Выключить звук", tab.ToggleMute, enabled: tab.IsCreated));
-        menu.Items.Add(Item("Дублировать", () => Tabs.DuplicateTab(tab)));
+        menu.Items.Add(Item("Дублировать", () => Tabs.NewTab(tab.PersistUrl, index: Tabs.Tabs.IndexOf(tab) + 1, title: tab.Title, spaceId: tab.SpaceId)));
         menu.Items.Add(Item("Скопировать адрес", () => Clipboard.SetText(tab.Url)));
         menu.Items.Add(Item("Перезагрузить", () => tab.Reload(), tab.IsCreated));
         menu.Items.Add(Item("Перезагрузить все вкладки", () => Tabs.ReloadAll()));
 
         // Не усыплять эту вкладку / не усыплять этот сайт
         menu.Items.Add(Item(tab.KeepAwake ? "Разрешить усыплять вкладку" : "Не усыплять эту вкладку",
-            () => { tab.SetKeepAwake(!tab.KeepAwake); _ = Session.SaveAsync(Tabs); }));
+            () => { tab.KeepAwake = !tab.KeepAwake; ScheduleSessionSave(); }));
 
         var siteHost = UrlHelper.Host(tab.Url);
         if (!string.IsNullOrEmpty(siteHost) && !UrlHelper.IsInternal(tab.Url))
@@ -486,7 +486,7 @@ public partial class MainWindow : Window
             {
                 if (never) _settings.NeverSleepHosts.RemoveAll(h => string.Equals(h, siteHost, StringComparison.OrdinalIgnoreCase));
                 else _settings.NeverSleepHosts.Add(siteHost);
-                _settings.Save();
+                App.SaveSettings();
             }));
         }
 
@@ -501,8 +501,8 @@ public partial class MainWindow : Window
 
         menu.Items.Add(new Separator());
         // The active tab cannot be put to sleep or unloaded.
-        menu.Items.Add(Item("Усыпить", () => tab.SleepAsync(manual: true), enabled: tab.IsCreated && !tab.IsActive));
-        menu.Items.Add(Item("Выгрузить из памяти", () => tab.UnloadBackground(), enabled: tab.IsCreated && !tab.IsActive));
+        menu.Items.Add(Item("Усыпить", () => tab.SleepAsync(force: true), enabled: tab.IsCreated && !tab.IsActive));
+        menu.Items.Add(Item("Выгрузить из памяти", () => Tabs.Discard(tab), enabled: tab.IsCreated && !tab.IsActive));
         menu.Items.Add(Item("Открыть закрытую вкладку", () => Tabs.ReopenClosed(), enabled: Tabs.RecentlyClosed.Any()));
         menu.Items.Add(Item("Закрыть вкладки справа", () =>
         {
@@ -577,7 +577,7 @@ public partial class MainWindow : Window
         var result = Dialogs.EditSpace(this, "Новое пространство", "", "⭐");
         if (result is null) return;
         // The space is added inactive and then switched to through SwitchSpace.
-        var sp = Tabs.AddSpace(result.Value.Name, result.Value.Icon, activate: false);
+        var sp = Tabs.AddSpace(result.Value.Name, result.Value.Icon);
         Tabs.SwitchSpace(sp);
         SaveSession();
     }

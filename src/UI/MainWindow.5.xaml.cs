@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         if (_settings.LastSync != DateTime.MinValue)
             menu.Items.Add(new MenuItem { Header = "Синхронизировано " + _settings.LastSync.ToString("d MMM, HH:mm"), IsEnabled = false });
         menu.Items.Add(new Separator());
-        menu.Items.Add(Item("Синхронизировать сейчас", () => _ = SyncNowAsync(interactive: false, userInitiated: true), true));
+        menu.Items.Add(Item("Синхронизировать сейчас", () => _ = SyncNowAsync(manual: true), true));
         menu.Items.Add(Item("Выйти из аккаунта", () => _ = LanlavexAccount.Instance.SignOutAsync(), true));
         menu.IsOpen = true;
     }
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
     // а на основном мониторе открывается другая вкладка.
     private async Task StartCastTabAsync(BrowserTab tab, System.Windows.Forms.Screen screen)
     {
-        await Tabs.ActivateAsync(tab, showPage: true);
+        await Tabs.ActivateAsync(tab);
         var view = tab.View;
         if (view == null) throw new InvalidOperationException("страница не загрузилась");
         _castTab = tab;

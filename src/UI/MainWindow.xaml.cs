@@ -39,7 +39,7 @@ namespace Sellelix.UI
         private const double PinnedTabWidth = 36;
         private bool _syncDirty;
         private DispatcherTimer? _syncTimer;
-        private (string origin, string user, string pass)? _pendingCred;
+        private (string host, string user, string pass)? _pendingCred;
         private DispatcherTimer? _pwdTimer;
         private readonly GameDetector _detector;
         private readonly OverlayController _overlay;
@@ -66,7 +66,7 @@ namespace Sellelix.UI
         private int _gripStartX;
         private CastWindow? _castWin;
         private BrowserTab? _castTab;
-        private CastService.Placement _castPlacement;
+        private CastService.Placement? _castPlacement;
         private bool _castWaiting;
         private Action? _info1;
         private Action? _info2;
@@ -342,5 +342,26 @@ namespace Sellelix.UI
                     restart => SyncNowAsync(restart, true)));
             win.ShowDialog();
         }
+
+        /// <summary>Search engines of the settings page; the values are SearchUrl prefixes.</summary>
+        private static readonly (string name, string url)[] SearchEngines =
+        {
+            ("Яндекс", "https://yandex.ru/search/?text="),
+            ("Google", "https://www.google.com/search?q="),
+            ("DuckDuckGo", "https://duckduckgo.com/?q="),
+            ("Bing", "https://www.bing.com/search?q="),
+        };
+
+        // Settings page items, in the shapes settings.html renders.
+        private static void Cat(List<object> items, string title) => items.Add(new { type = "category", title });
+
+        private void Toggle(List<object> items, string id, string title, string desc)
+            => items.Add(new { type = "toggle", id, title, desc, value = SettingBindings()[id].get() });
+
+        private void Range(List<object> items, string id, string title, string desc, int min, int max, int step, string unit, string? zeroLabel = null)
+            => items.Add(new { type = "range", id, title, desc, value = SettingBindings()[id].get(), min, max, step, unit, zeroLabel });
+
+        private static void Action(List<object> items, string id, string title, string desc, string button)
+            => items.Add(new { type = "action", id, title, desc, button });
     }
 }

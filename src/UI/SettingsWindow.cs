@@ -381,7 +381,7 @@ public sealed class SettingsWindow : Window
             {
                 // The running copy exits right after installing, so the installed copy is the one
                 // used next.
-                SystemIntegration.InstallSelf(createShortcuts: true);
+                SystemIntegration.InstallSelf(launch: false);
                 Application.Current.Shutdown();
             });
         }
