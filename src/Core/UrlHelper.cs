@@ -113,7 +113,7 @@ public static class UrlHelper
                 // A root path has no file name, so the whole local path is shown.
                 return string.IsNullOrEmpty(name) ? uri.LocalPath : name;
             }
-            return uri.Host.Replace("www.", "");
+            return uri.Host.StartsWith("www.") ? uri.Host[4..] : uri.Host;
         }
         return url;
     }

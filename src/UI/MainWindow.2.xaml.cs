@@ -23,9 +23,12 @@ public partial class MainWindow : Window
 {
 	private readonly List<TabDragSlot> _dragSlots = new List<TabDragSlot>();
 
-	private readonly Library _library = new Library();
+	// One library and one vault for every window, so a torn-off window's history and bookmarks are kept.
+	private static readonly Library _library = new Library();
 
-	private readonly PasswordVault _vault = new PasswordVault();
+	private static readonly PasswordVault _vault = new PasswordVault();
+
+	private static bool _libraryLoaded;
 
 	private readonly Dictionary<string, WebView2> _sideViews = new Dictionary<string, WebView2>();
 
@@ -70,8 +73,12 @@ public partial class MainWindow : Window
 			Opacity = 0.0;
 			ShowInTaskbar = false;
 		}
-		_library.Load();
-		_vault.Load();
+		if (!_libraryLoaded)
+		{
+			_libraryLoaded = true;
+			_library.Load();
+			_vault.Load();
+		}
 		_vault.Changed += delegate
 		{
 			MarkSyncDirty();
@@ -579,6 +586,12 @@ public partial class MainWindow : Window
 			if (info != null)
 			{
 				ShowUpdateBadge(info);
+				// With AutoUpdate on the update is downloaded and applied without asking; a failed download falls back to the prompt.
+				if (_settings.AutoUpdate && (_updateFile = await Sellelix.Core.SystemIntegration.DownloadUpdateAsync(info)) != null)
+				{
+					ApplyUpdateNow();
+					return;
+				}
 				ShowInfo("Доступно обновление SELLELIX " + info.Version, ("Обновить", delegate
 				{
 					StartUpdateWithProgress(info);

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         // An empty tab list never overwrites the session file, so the last saved tabs survive a
         // close with only private tabs; history is still saved.
         if (sessionTabs.Count > 0) JsonStore.Save(AppPaths.SessionFile, data);
-        primary._library.SaveHistory();
+        _library.SaveHistory();
     }
 
     private void HideToTray()

@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateTabWidths()
     {
-        var tabs = Tabs.Tabs.Where(t => t.IsPinned || t.SpaceId == Tabs.ActiveSpace.Id).ToList();
+        var tabs = Tabs.Visible.Cast<BrowserTab>().ToList();
         int pinned = tabs.Count(t => t.IsPinned);
         int regular = tabs.Count - pinned;
 
@@ -404,7 +404,7 @@ public partial class MainWindow : Window
             {
                 // The tab is rebuilt in the other window from its URL, title and pin state, and
                 // only then closed here.
-                targetWin.Tabs.NewTab(drag.Url, activate: true, title: drag.Title, pinned: drag.IsPinned);
+                targetWin.Tabs.NewTab(drag.PersistUrl, activate: true, title: drag.Title, pinned: drag.IsPinned);
                 Tabs.Close(drag);
                 targetWin.Activate();
                 SaveSession();
@@ -412,7 +412,7 @@ public partial class MainWindow : Window
             else if (Tabs.Tabs.Count > 1)
             {
                 // Единственную вкладку в новое окно не выносим
-                var second = new MainWindow(drag.Url, activateTab: false, suppressRestore: true)
+                var second = new MainWindow(drag.PersistUrl, activateTab: false, suppressRestore: true)
                 {
                     WindowStartupLocation = WindowStartupLocation.Manual,
                     Left = Math.Max(0, screenPt.X - 120),
@@ -504,17 +504,8 @@ public partial class MainWindow : Window
         menu.Items.Add(Item("Усыпить", () => tab.SleepAsync(manual: true), enabled: tab.IsCreated && !tab.IsActive));
         menu.Items.Add(Item("Выгрузить из памяти", () => tab.UnloadBackground(), enabled: tab.IsCreated && !tab.IsActive));
         menu.Items.Add(Item("Открыть закрытую вкладку", () => Tabs.ReopenClosed(), enabled: Tabs.RecentlyClosed.Any()));
-        menu.Items.Add(Item("Закрыть вкладки справа", () =>
-        {
-            int idx = Tabs.Tabs.IndexOf(tab);
-            // The list is copied before closing because Close changes the tab list. Pinned tabs
-            // are never closed this way.
-            foreach (var t in Tabs.Tabs.Skip(idx + 1).Where(t => !t.IsPinned).ToList()) Tabs.Close(t);
-        }));
-        menu.Items.Add(Item("Закрыть другие", () =>
-        {
-            foreach (var t in Tabs.Tabs.Where(t => t != tab && !t.IsPinned).ToList()) Tabs.Close(t);
-        }));
+        menu.Items.Add(Item("Закрыть вкладки справа", () => Tabs.CloseToTheRight(tab)));
+        menu.Items.Add(Item("Закрыть другие", () => Tabs.CloseOthers(tab)));
         menu.Items.Add(Item("Закрыть вкладку", () => Tabs.Close(tab)));
 
         menu.PlacementTarget = anchor;

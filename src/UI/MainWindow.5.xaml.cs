@@ -272,7 +272,7 @@ public partial class MainWindow : Window
                 // the page gets no reply.
                 var entry = _vault.ForHost(host).FirstOrDefault();
                 if (entry == null) return;
-                var reply = PasswordVault.Json(new { sellelix = "fill", u = entry.Username, p = _vault.Reveal(entry) });
+                var reply = PasswordVault.Json(new { sellelix = "fill", username = entry.Username, password = _vault.Reveal(entry) });
                 tab.Core?.PostWebMessageAsJson(reply);
                 _vault.MarkUsed(entry);
                 return;

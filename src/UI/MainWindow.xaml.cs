@@ -280,7 +280,7 @@ namespace Sellelix.UI
         }
 
         /// <summary>
-        /// Old wallpaper files are deleted before the new one is copied, by the "wallpaper.*"
+        /// Old wallpaper files are deleted after the new one is copied, by the "wallpaper.*"
         /// pattern rather than the stored name, so a switch from .png to .jpg leaves no stale file
         /// behind. The setting is updated only after the copy succeeds, and a failure shows a
         /// message and returns without refreshing the page.
@@ -289,9 +289,6 @@ namespace Sellelix.UI
         {
             try
             {
-                // старые файлы убираем тем же шаблоном, что бы ни лежало
-                foreach (var old in Directory.GetFiles(AppPaths.Root, "wallpaper.*"))
-                    try { File.Delete(old); } catch { }
                 if (source == null)
                     _settings.NewTabWallpaper = "";
                 else
@@ -299,9 +296,8 @@ namespace Sellelix.UI
                     var info = new FileInfo(source);
                     var ext = info.Extension.ToLowerInvariant();
                     // Only these image extensions are accepted, and the size limit is 40 * 1024 *
-                    // 1024 = 41,943,040 bytes. A rejected file returns before SaveSettings, but
-                    // the old wallpaper has already been deleted by then while NewTabWallpaper
-                    // still holds its name; WallpaperUrl then finds no file and returns null.
+                    // 1024 = 41,943,040 bytes. A rejected file returns before anything is deleted
+                    // or saved, so the current wallpaper stays.
                     if (ext is not (".jpg" or ".jpeg" or ".png" or ".webp" or ".bmp" or ".gif") || info.Length > 40 * 1024 * 1024)
                     {
                         MessageBox.Show(this, "Нужна картинка jpg, png, webp, bmp или gif размером до 40 МБ.",
@@ -315,6 +311,9 @@ namespace Sellelix.UI
                     File.Copy(source, Path.Combine(AppPaths.Root, name), true);
                     _settings.NewTabWallpaper = name;
                 }
+                // старые файлы убираем тем же шаблоном, что бы ни лежало, кроме новой копии
+                foreach (var old in Directory.GetFiles(AppPaths.Root, "wallpaper.*").Where(f => !Path.GetFileName(f).Equals(_settings.NewTabWallpaper, StringComparison.OrdinalIgnoreCase)))
+                    try { File.Delete(old); } catch { }
                 App.SaveSettings();
             }
             catch (Exception ex)

@@ -60,7 +60,7 @@ public sealed class OverlayController : ObservableObject, IDisposable
     public IEnumerable<WebView2> Views => Pages.Where(p => p.View is not null).Select(p => p.View!);
 
     /// <summary>Показать или спрятать оверлей.</summary>
-    public void Toggle(GameInfo game)
+    public void Toggle(GameInfo? game)
     {
         // Fire-and-forget: ShowAsync only awaits opening the tab, and the windows are already
         // shown before that await.
@@ -69,21 +69,21 @@ public sealed class OverlayController : ObservableObject, IDisposable
     /// <summary>
     /// Показывает затемнение и панель над экраном игры и открывает активную вкладку.
     /// </summary>
-    public async Task ShowAsync(GameInfo game)
+    public async Task ShowAsync(GameInfo? game)
     {
         EnsureWindows();
 
         // Tabs are reloaded only when the game process changes, so an overlay reopened over the
         // same game keeps its pages.
-        if (!_loaded || game.ProcessId != _game?.ProcessId) LoadGame(game);
+        if (!_loaded || game?.ProcessId != _game?.ProcessId) LoadGame(game);
 
         _dim!.Show();
         _panel!.Show();
-        Position(game.Window);
+        Position(game?.Window ?? IntPtr.Zero);
         _panel.Activate();
         UpdateClock();
         _clock.Start();
-        ShowMonitor(game.Window);
+        ShowMonitor(game?.Window ?? IntPtr.Zero);
 
         // With no active tab the first one is opened; if there are no tabs at all, search gets
         // focus instead.

@@ -524,6 +524,8 @@ public sealed class SettingsWindow : Window
             // stays open and the error text goes to the status line.
             SystemIntegration.Restore(dlg.FileName);
             MessageBox.Show(this, "Данные восстановлены. SELLELIX закроется, запустите её снова.", "SELLELIX", MessageBoxButton.OK, MessageBoxImage.Information);
+            // The windows save settings, session and history as they close, so the files are restored again on exit.
+            Application.Current.Exit += (_, _) => SystemIntegration.Restore(dlg.FileName);
             Application.Current.Shutdown();
         }
         catch (Exception ex) { _status.Text = "Не удалось восстановить: " + ex.Message; }
