@@ -64,7 +64,7 @@ public sealed class DownloadItem : ObservableObject
 
     public bool IsInProgress => !_diskCompleted && _op.State == CoreWebView2DownloadState.InProgress;
     public bool IsDone => _diskCompleted || _op.State == CoreWebView2DownloadState.Completed;
-    public bool IsPaused => _paused && IsInProgress;
+    public bool IsPaused => _paused && (IsInProgress || _op.InterruptReason == CoreWebView2DownloadInterruptReason.UserPaused);
 
     public string Status
     {
@@ -87,7 +87,7 @@ public sealed class DownloadItem : ObservableObject
                 // does not understate the size.
                 return $"Готово, {FormatSize(Math.Max(size, Total > 0 ? Total : 0))}";
             }
-            if (_op.State == CoreWebView2DownloadState.Interrupted) return "Прервана";
+            if (_op.State == CoreWebView2DownloadState.Interrupted && !IsPaused) return "Прервана";
             if (_heldByGame && _paused) return $"Ждёт конца игры, {Progress:P0}";
             if (_paused) return $"На паузе, {Progress:P0}";
             if (Total <= 0) return FormatSize(Received);

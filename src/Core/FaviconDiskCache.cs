@@ -225,11 +225,11 @@ public static class FaviconDiskCache
         try
         {
             // Логика скачивания
-            var primary = await TryDownloadBytesAsync(new Uri($"https://{pageUri.Host}/favicon.ico"));
+            var primary = await TryDownloadBytesAsync(new Uri($"https://{pageUri.Authority}/favicon.ico"));
             if (primary != null) return primary;
 
             // Фоллбэк
-            return await TryDownloadBytesAsync(new Uri($"http://{pageUri.Host}/favicon.ico"));
+            return await TryDownloadBytesAsync(new Uri($"http://{pageUri.Authority}/favicon.ico"));
         }
         catch
         {

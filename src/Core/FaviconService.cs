@@ -38,7 +38,7 @@ public static class FaviconService
             return dataUri;
         }
 
-        var hit1 = await TryUrlAsync(new Uri(uri, "/favicon.ico"))
+        var hit1 = await TryUrlAsync(new Uri(uri, "/favicon.ico"), key)
                    ?? await FromPageAsync(uri);
         // Null is stored too, so a host with no icon is not fetched again in this process;
         // Remember can overwrite it.
@@ -62,7 +62,7 @@ public static class FaviconService
                 if (!m.Success) continue;
                 if (!Uri.TryCreate(root, m.Groups[1].Value, out var href)
                     || href.Scheme is not ("http" or "https")) continue;
-                var hit = await TryUrlAsync(href);
+                var hit = await TryUrlAsync(href, page.Host);
                 if (hit != null) return hit;
             }
         }
@@ -70,7 +70,7 @@ public static class FaviconService
         return null;
     }
 
-    private static async Task<string?> TryUrlAsync(Uri uri)
+    private static async Task<string?> TryUrlAsync(Uri uri, string pageHost)
     {
         try
         {
@@ -84,9 +84,8 @@ public static class FaviconService
             var bytes = await res.Content.ReadAsByteArrayAsync();
             if (bytes.Length > MaxBytes || bytes.Length == 0) return null;
             
-            // Saved under the icon URL's host, which for a <link> href may differ from the page
-            // host used as key above.
-            FaviconDiskCache.Save(uri.Host, bytes);
+            // Saved under the page host, the key GetAsync looks up, even when a <link> href points elsewhere.
+            FaviconDiskCache.Save(pageHost, bytes);
             
             if (type is "" or "application/octet-stream")
                 type = uri.AbsolutePath.EndsWith(".png", StringComparison.OrdinalIgnoreCase)

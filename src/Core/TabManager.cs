@@ -182,7 +182,7 @@ public sealed class TabManager : ObservableObject
         {
             // New-tab pages and private tabs never enter the reopen list, so private browsing
             // leaves nothing to bring back.
-            _closed.Push(new SessionTab { Url = tab.Url, Title = tab.Title, Space = tab.SpaceId, Pinned = tab.IsPinned });
+            _closed.Push(new SessionTab { Url = tab.PersistUrl, Title = tab.Title, Space = tab.SpaceId, Pinned = tab.IsPinned });
             while (_closed.Count > 25) TrimClosed();
         }
 
@@ -412,6 +412,9 @@ public sealed class TabManager : ObservableObject
             SetCurrentSpace(cur);
         }
 
+        // session.Active indexes the saved list, so its entry is taken before any is dropped.
+        var activeEntry = session.Active >= 0 && session.Active < session.Tabs.Count ? session.Tabs[session.Active] : null;
+        BrowserTab? active = null;
         // Entries with a blank URL are dropped before anything else.
         var tabs = session.Tabs.Where(t => !string.IsNullOrWhiteSpace(t.Url)).ToList();
         if (tabs.Count == 0)
@@ -447,12 +450,10 @@ public sealed class TabManager : ObservableObject
             var t = NewTab(st.Url, activate: false, title: st.Title, restored: true, spaceId: spaceId, pinned: st.Pinned);
             t.RestoreScroll(st.Scroll);
             t.RestoreUsage(st.Uses);
+            if (st == activeEntry) active = t;
         }
         RefreshView();
 
-        // session.Active indexes Tabs as a whole, matching Snapshot, which counts only non-private
-        // tabs. Tabs already open before the restore shift these positions.
-        var active = session.Active >= 0 && session.Active < Tabs.Count ? Tabs[session.Active] : null;
         var pick = active != null && IsVisibleHere(active) ? active : VisibleTabs().FirstOrDefault();
 
         if (!activate)
