@@ -16,7 +16,7 @@ public sealed class LanlavexAccount {
     /// Single shared instance so all callers observe the same session and the same token lock.
     /// </summary>
     public static LanlavexAccount Instance { get; } = new();
-    public const string BaseUrl = "https://web.lanlavex.ru";
+    public static string BaseUrl { get; set; } = "https://web.lanlavex.ru";
 
     // Один общий долгоживущий HttpClient для всех запросов аккаунта.
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(25) };
@@ -194,12 +194,19 @@ public sealed class LanlavexAccount {
         if (error != null)
             return error;
 
-        using var tok = await PostAsync("/api/sellelix/oauth/token", new {
-            grant_type = "authorization_code",
-            code,
-            verifier,
-            redirect_uri = redirect,
-        }, null);
+        ApiResult tok;
+        try {
+            tok = await PostAsync("/api/sellelix/oauth/token", new {
+                grant_type = "authorization_code",
+                code,
+                verifier,
+                redirect_uri = redirect,
+            }, null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) {
+            return "LANLAVEX недоступен. Проверьте подключение и попробуйте ещё раз.";
+        }
+        using var _ = tok;
         if (tok.Doc == null || !tok.Ok)
             return "LANLAVEX не принял код входа (" + (int)tok.Status + ").";
         var root = tok.Doc.RootElement;

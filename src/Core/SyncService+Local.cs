@@ -9,6 +9,9 @@ public static partial class SyncService
     /// </summary>
     public sealed class Local(Library library, TabManager tabs, PasswordVault vault, SellelixSettings s, State state)
     {
+        /// <summary>The id Read files this device's tabs under.</summary>
+        public string DeviceId => state.DeviceId;
+
         public Doc Read(Categories c)
         {
             var doc = new Doc();

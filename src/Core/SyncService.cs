@@ -258,6 +258,8 @@ public static partial class SyncService
         var key = LanlavexCrypto.FromB64(account.SyncKey);
         var cats = Categories.From(s);
         var st = LoadState();
+        // Read files this device under the id Local was made with; a fresh state would have another.
+        st.DeviceId = local.DeviceId;
         var device = Environment.MachineName;
         // A since query is only sent for a read-only pass with a known version; local changes or a
         // restart need the full document.
