@@ -141,7 +141,7 @@ public static partial class SyncService
         public long Version { get; set; }
         /// <summary>
         /// A new state gets a fresh random device id; ResetState deleting the file therefore also
-        /// gives this device a new id.
+        /// gives this device a new id from the next start (a run takes the id Local was made with).
         /// </summary>
         public string DeviceId { get; set; } = Guid.NewGuid().ToString("N");
         /// <summary>
