@@ -13,7 +13,7 @@ public sealed class UpdateProgressDialog : Window
 
     private readonly SystemIntegration.UpdateInfo _info;
     private readonly CancellationTokenSource _cts = new();
-    private readonly ProgressBar _progress = new() { Height = 4, Maximum = 1, Margin = new Thickness(0, 16, 0, 0) };
+    private readonly ProgressBar _progress = new() { Height = 4, Maximum = 1, Foreground = B("GoldBrush"), Background = B("LineBrush"), BorderThickness = new Thickness(0), Margin = new Thickness(0, 16, 0, 0) };
     private readonly TextBlock _status = new() { FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
     private readonly Button _cancel = new() { Content = "Отмена", MinWidth = 110, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(0, 18, 0, 0) };
     private bool _closed;
