@@ -105,7 +105,7 @@ public sealed class LanlavexAccount {
 
     // Вход открывает страницу LANLAVEX, ждёт возврат с кодом и меняет его на
     // refresh-токен. Возвращает null при успехе, иначе — причина по-человечески.
-    public async Task<string?> LoginAsync(Action<string> openPage, Action closePage, CancellationToken ct) {
+    public async Task<string?> LoginAsync(Action<string> openPage, Action closePage, CancellationToken ct = default) {
         // 48 random bytes give a 64-character base64url verifier; the challenge is the base64url
         // SHA-256 of those ASCII characters, as S256 requires.
         string verifier = LanlavexCrypto.ToB64Url(RandomNumberGenerator.GetBytes(48));
@@ -194,12 +194,19 @@ public sealed class LanlavexAccount {
         if (error != null)
             return error;
 
-        using var tok = await PostAsync("/api/sellelix/oauth/token", new {
-            grant_type = "authorization_code",
-            code,
-            verifier,
-            redirect_uri = redirect,
-        }, null);
+        ApiResult tok;
+        try {
+            tok = await PostAsync("/api/sellelix/oauth/token", new {
+                grant_type = "authorization_code",
+                code,
+                verifier,
+                redirect_uri = redirect,
+            }, null);
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) {
+            return "LANLAVEX недоступен. Проверьте подключение и попробуйте ещё раз.";
+        }
+        using var _ = tok;
         if (tok.Doc == null || !tok.Ok)
             return "LANLAVEX не принял код входа (" + (int)tok.Status + ").";
         var root = tok.Doc.RootElement;

@@ -65,7 +65,7 @@ public partial class MainWindow : Window
         // An empty tab list never overwrites the session file, so the last saved tabs survive a
         // close with only private tabs; history is still saved.
         if (sessionTabs.Count > 0) JsonStore.Save(AppPaths.SessionFile, data);
-        primary._library.SaveHistory();
+        _library.SaveHistory();
     }
 
     private void HideToTray()
@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                 // in the background and keep title, pin and space.
                 foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
                 {
-                    primary.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pin: tb.IsPinned, spaceId: tb.SpaceId);
+                    primary.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pinned: tb.IsPinned, spaceId: tb.SpaceId);
                 }
             }
         }
@@ -187,7 +187,7 @@ public partial class MainWindow : Window
             next._isSecondary = false;
             foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
             {
-                next.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pin: tb.IsPinned, spaceId: tb.SpaceId);
+                next.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pinned: tb.IsPinned, spaceId: tb.SpaceId);
             }
         }
 
