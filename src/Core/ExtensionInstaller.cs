@@ -145,7 +145,7 @@ public static class ExtensionInstaller
         }
         return value;
     }
-    public static (string folder, Manifest m)? FindByName(string name)
+    public static (string Folder, Manifest Manifest)? FindByName(string name)
     {
         if (!Directory.Exists(Root)) return null;
         foreach (var dir in Directory.GetDirectories(Root))

@@ -206,7 +206,7 @@ public sealed class ExtensionsWindow : Window
                     // The folder is looked up before removal and deleted even if RemoveAsync
                     // threw, so files go away while WebView2 may still list the entry; delete
                     // errors are ignored.
-                    if (found != null) try { Directory.Delete(found.Value.folder, true); } catch { }
+                    if (found != null) try { Directory.Delete(found.Value.Folder, true); } catch { }
                     await RefreshAsync();
                 };
                 var on = new CheckBox { Style = St("Switch"), IsChecked = ext.IsEnabled, Content = ext.Name,
@@ -219,7 +219,7 @@ public sealed class ExtensionsWindow : Window
                 row.Children.Add(head);
 
                 // кнопки-точки входа: окно расширения и его настройки
-                if (found.HasValue && (found.Value.m.Popup != null || found.Value.m.Options != null))
+                if (found.HasValue && (found.Value.Manifest.Popup != null || found.Value.Manifest.Options != null))
                 {
                     var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
                     void Add(string label, string page)
@@ -232,8 +232,8 @@ public sealed class ExtensionsWindow : Window
                         b.Click += (_, _) => { _openUrl($"chrome-extension://{ext.Id}/{page.TrimStart('/')}"); Close(); };
                         actions.Children.Add(b);
                     }
-                    if (found.Value.m.Popup != null)   Add("Окно расширения", found.Value.m.Popup);
-                    if (found.Value.m.Options != null) Add("Настройки", found.Value.m.Options);
+                    if (found.Value.Manifest.Popup != null)   Add("Окно расширения", found.Value.Manifest.Popup);
+                    if (found.Value.Manifest.Options != null) Add("Настройки", found.Value.Manifest.Options);
                     row.Children.Add(actions);
                 }
 
