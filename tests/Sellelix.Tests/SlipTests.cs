@@ -7,6 +7,7 @@ using Xunit;
 namespace Sellelix.Tests;
 
 /// <summary>Slips that gave wrong results (issue 7).</summary>
+[Collection("AppPaths")] // LoginAsync_GivesAReasonWhenTheServerIsUnreachable moves LanlavexAccount.BaseUrl
 public sealed class SlipTests
 {
     [Theory]
