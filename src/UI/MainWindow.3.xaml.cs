@@ -442,7 +442,7 @@ public partial class MainWindow : Window
         BackButton.IsEnabled = t.CanGoBack;
         ForwardButton.IsEnabled = t.CanGoForward;
         ReloadIcon.Data = (Geometry)FindResource(t.IsLoading ? "I.Close" : "I.Reload");
-        bool marked = _library.IsBookmarked(t.Url);
+        bool marked = _library.IsBookmarked(t.PersistUrl);
         StarIcon.Data = (Geometry)FindResource(marked ? "I.StarFilled" : "I.Star");
         StarIcon.Foreground = (Brush)FindResource(marked ? "GoldBrush" : "MutedBrush");
         Title = (t.IsNewTab ? "SELLELIX" : t.Title + " — SELLELIX") + (t.IsPrivate ? " (приватно)" : "");

@@ -25,9 +25,10 @@ public partial class MainWindow
     /// </summary>
     private async Task OfferTranslateAsync(BrowserTab tab)
     {
+        _translated.Remove(tab);   // a new page is not translated yet
         var host = UrlHelper.Host(tab.Url);
         if (!_settings.OfferTranslate || tab.Core == null || tab != Tabs.Active || host.Length == 0
-            || UrlHelper.IsInternal(tab.Url) || _translated.Contains(tab)
+            || UrlHelper.IsInternal(tab.Url)
             || _settings.NeverTranslateHosts.Contains(host, StringComparer.OrdinalIgnoreCase)
             || (_offeredFor.TryGetValue(tab, out var offered) && offered == host)) return;
         var lang = await PageTranslator.DetectForeignAsync(tab.Core, _settings.TranslateTo);
@@ -84,9 +85,9 @@ public partial class MainWindow
     {
         var t = Tabs.Active;
         if (t == null || t.IsNewTab) return;
-        var mark = _library.Bookmarks.FirstOrDefault(b => b.Url == t.Url);
+        var mark = _library.Bookmarks.FirstOrDefault(b => b.Url == t.PersistUrl);
         if (mark != null) _library.Bookmarks.Remove(mark);
-        else _library.Bookmarks.Add(new PageEntry { Title = t.Title, Url = t.Url });
+        else _library.Bookmarks.Add(new PageEntry { Title = t.Title, Url = t.PersistUrl });
         _library.SaveBookmarks();
         SyncToolbar();
     }
