@@ -12,7 +12,7 @@ public sealed class LibraryTests : TempAppRoot
         var lib = new Library();
         lib.Bookmarks.Add(new PageEntry { Title = "Пример", Url = "https://example.com/" });
         lib.AddVisit("A", "https://a.example/");
-        lib.AddVisit("Новая вкладка", UrlHelper.NewTabUrl);
+        lib.AddVisit("Новая вкладка", UrlHelper.NewTabUrl);   // slip M6: the app's own pages stay out
         lib.AddVisit("B", "https://b.example/");
         lib.SaveBookmarks();
         lib.SaveHistory();

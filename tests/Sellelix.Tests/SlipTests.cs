@@ -16,15 +16,6 @@ public sealed class SlipTests
     public void Host_DropsOnlyALeadingWww(string url, string host) => Assert.Equal(host, UrlHelper.Host(url));
 
     [Fact]
-    public void AddVisit_LeavesTheAppsOwnPagesOut()
-    {
-        var library = new Library();
-        library.AddVisit("Пример", "https://example.com/");
-        library.AddVisit("Новая вкладка", UrlHelper.NewTabUrl);
-        Assert.Equal("https://example.com/", Assert.Single(library.History).Url);
-    }
-
-    [Fact]
     public async Task LoginAsync_GivesAReasonWhenTheServerIsUnreachable()
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);
