@@ -98,6 +98,8 @@ public partial class App : Application
             AdBlock.Load();
         }
 
+        // The setup dialog may be the only window: closing it must not end the app before the main window shows.
+        ShutdownMode = ShutdownMode.OnExplicitShutdown;
         if (!WebEnvironment.IsRuntimeInstalled(out _))
         {
             var setup = new WebView2SetupWindow();
@@ -110,6 +112,7 @@ public partial class App : Application
 
         var win = new MainWindow(url, startHidden: tray);
         MainWindow = win;
+        ShutdownMode = ShutdownMode.OnLastWindowClose;
         win.Show();
 
         // a second launch sends us its url and asks us to come forward

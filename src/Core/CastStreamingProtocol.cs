@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.IO;
 using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;

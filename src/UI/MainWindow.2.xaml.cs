@@ -73,20 +73,21 @@ public partial class MainWindow : Window
 			Opacity = 0.0;
 			ShowInTaskbar = false;
 		}
+		// The first (primary) window loads the shared library and vault and marks sync dirty on their changes.
 		if (!_libraryLoaded)
 		{
 			_libraryLoaded = true;
 			_library.Load();
 			_vault.Load();
+			_vault.Changed += delegate
+			{
+				MarkSyncDirty();
+			};
+			_library.Bookmarks.CollectionChanged += delegate
+			{
+				MarkSyncDirty();
+			};
 		}
-		_vault.Changed += delegate
-		{
-			MarkSyncDirty();
-		};
-		_library.Bookmarks.CollectionChanged += delegate
-		{
-			MarkSyncDirty();
-		};
 		Tabs = new TabManager(ContentHost);
 		Governor = new ResourceGovernor(Tabs, _settings);
 		_detector = new GameDetector(_settings);
@@ -361,7 +362,7 @@ public partial class MainWindow : Window
 			// repeats every twenty minutes.
 			Task.Delay(5000).ContinueWith((Task _) => base.Dispatcher.BeginInvoke(new Func<Task>(async delegate
 			{
-				await CheckForUpdatesAsync();
+				await CheckForUpdatesAsync(atStart: true);
 			}), Array.Empty<object>()));
 			StartSync();
 		}
@@ -573,7 +574,7 @@ public partial class MainWindow : Window
 		LogoButton.ToolTip = "Доступно обновление " + info.Version;
 	}
 
-	private async Task CheckForUpdatesAsync()
+	private async Task CheckForUpdatesAsync(bool atStart = false)
 	{
 		// The _updating guard keeps a periodic check from reopening the prompt while an install is
 		// under way.
@@ -586,8 +587,8 @@ public partial class MainWindow : Window
 			if (info != null)
 			{
 				ShowUpdateBadge(info);
-				// With AutoUpdate on the update is downloaded and applied without asking; a failed download falls back to the prompt.
-				if (_settings.AutoUpdate && (_updateFile = await Sellelix.Core.SystemIntegration.DownloadUpdateAsync(info)) != null)
+				// With AutoUpdate on, the check at start downloads and applies the update without asking; a failed download falls back to the prompt.
+				if (atStart && _settings.AutoUpdate && (_updateFile = await Sellelix.Core.SystemIntegration.DownloadUpdateAsync(info)) != null)
 				{
 					ApplyUpdateNow();
 					return;

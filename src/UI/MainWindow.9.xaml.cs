@@ -92,7 +92,7 @@ public partial class MainWindow
         SyncToolbar();
     }
 
-    /// <summary>A menu of every open tab, in all spaces; the menu's letter search finds a tab by title.</summary>
+    /// <summary>A menu of every open tab, in all spaces, each under its space's icon; a click activates it.</summary>
     private void TabSearch_Click(object sender, RoutedEventArgs e)
     {
         var menu = new ContextMenu { PlacementTarget = TabArea, Placement = PlacementMode.Bottom };

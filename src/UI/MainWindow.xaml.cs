@@ -342,14 +342,8 @@ namespace Sellelix.UI
             win.ShowDialog();
         }
 
-        /// <summary>Search engines of the settings page; the values are SearchUrl prefixes.</summary>
-        private static readonly (string name, string url)[] SearchEngines =
-        {
-            ("Яндекс", "https://yandex.ru/search/?text="),
-            ("Google", "https://www.google.com/search?q="),
-            ("DuckDuckGo", "https://duckduckgo.com/?q="),
-            ("Bing", "https://www.bing.com/search?q="),
-        };
+        /// <summary>Search engines of the settings page, the same as the settings window's; the values are SearchUrl prefixes.</summary>
+        private static (string name, string url)[] SearchEngines => SettingsWindow.Engines;
 
         // Settings page items, in the shapes settings.html renders.
         private static void Cat(List<object> items, string title) => items.Add(new { type = "category", title });

@@ -25,7 +25,7 @@ public sealed class SettingsWindow : Window
     private readonly TextBlock _status = new() { Foreground = Brush("DimBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 16, 0, 0) };
     private readonly List<(Button Nav, FrameworkElement Panel)> _categories = new();
     private readonly ScrollViewer _contentScroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
-    private static readonly (string Name, string Url)[] Engines =
+    internal static readonly (string Name, string Url)[] Engines =
     {
         ("Яндекс", "https://yandex.ru/search/?text="),
         ("Google", "https://www.google.com/search?q="),
