@@ -264,12 +264,11 @@ public sealed class CastStreamer : IAsyncDisposable
         {
             var opusFrames = _audioEncoder.EncodePcm(pcmStereo, timestamp);
 
-            // RTP timestamp для аудио (48 kHz clock)
-            uint audioRtpTs = (uint)(timestamp.TotalSeconds * 48000.0);
-            _lastAudioRtpTimestamp = audioRtpTs;
-
             foreach (var af in opusFrames)
             {
+                // RTP timestamp для аудио (48 kHz clock): у каждого 20-мс пакета — время его первого сэмпла
+                uint audioRtpTs = (uint)(af.Timestamp.TotalSeconds * 48000.0);
+                _lastAudioRtpTimestamp = audioRtpTs;
                 var rtpPackets = _protocol.PacketizeFrame(af.Data, timestamp: audioRtpTs, isVideo: false, isKeyFrame: false);
                 foreach (var pkt in rtpPackets)
                 {
