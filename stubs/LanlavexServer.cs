@@ -32,7 +32,7 @@ public sealed class LanlavexServer : IDisposable
     public byte[] SyncKey { get; } = RandomNumberGenerator.GetBytes(32);
     public string Nickname { get; set; } = "Тестер";
     /// <summary>Seconds an access token lives (the token reply's expiresIn).</summary>
-    public int ExpiresIn { get; set; } = 900;
+    public int ExpiresIn { get; } = 900;
     /// <summary>The games catalog as served: {name, exes[], pathHints[]} objects.</summary>
     public JsonArray Games { get; set; } = [];
     /// <summary>Refresh tokens the client sent to the revoke endpoint.</summary>
