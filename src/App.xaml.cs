@@ -129,7 +129,9 @@ public partial class App : Application
             }
             catch { }
 
-            Dispatcher.BeginInvoke(() => win.ShowFromTray(string.IsNullOrEmpty(handoff) ? null : handoff));
+            // The window made at start may have closed while another one lives on, so the hand-off
+            // goes to a browser window open at that moment.
+            Dispatcher.BeginInvoke(() => Windows.OfType<UI.MainWindow>().FirstOrDefault()?.ShowFromTray(string.IsNullOrEmpty(handoff) ? null : handoff));
         }, null, -1, false);
     }
 

@@ -304,7 +304,7 @@ public sealed class BrowserTab : ObservableObject, IDisposable
     {
         // Non-web schemes (mailto:, tg:, ...) go to the system handler once the user confirms.
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var target) &&
-            target.Scheme is not ("http" or "https" or "about" or "data" or "javascript" or "file"))
+            target.Scheme is not ("http" or "https" or "about" or "data" or "javascript" or "file" or "chrome-extension"))
         {
             e.Cancel = true;
             var external = e.Uri;
@@ -374,25 +374,30 @@ public sealed class BrowserTab : ObservableObject, IDisposable
         if ((features != null && (features.HasSize || !features.ShouldDisplayToolbar || !features.ShouldDisplayMenuBar)) || IsAuthOrPopupUrl(uri))
         {
             var deferral = e.GetDeferral();
+            PopupWindow? popup = null;
             try
             {
                 var owner = Application.Current?.MainWindow;
-                var popup = new PopupWindow(owner, features, IsPrivate);
+                popup = new PopupWindow(owner, features, IsPrivate);
+                // The WebView2 control creates its core only once its window has a handle, so the
+                // popup is shown before InitAsync is awaited.
+                popup.Show();
                 await popup.InitAsync(IsPrivate);
                 if (popup.Core != null)
                 {
                     e.NewWindow = popup.Core;
                     e.Handled = true;
-                    // The deferral is completed before Show. The finally block completes it again,
-                    // and any exception from that second call is swallowed.
+                    // The finally block completes the deferral again, and any exception from that
+                    // second call is swallowed.
                     deferral.Complete();
-                    popup.Show();
                     return;
                 }
+                popup.Close();
             }
             catch (Exception ex)
             {
                 if (Diag.Enabled) Diag.Log("Popup open error (" + uri + "): " + ex.Message);
+                popup?.Close();
             }
             finally
             {

@@ -82,6 +82,8 @@ public sealed class CastStreamer : IAsyncDisposable
         session.VolumeChanged += (v, m) => VolumeChanged?.Invoke(v, m);
         session.Disconnected += (reason) =>
         {
+            // StopAsync closes the session too; a disconnect once the stream is stopping is its own.
+            if (!IsStreaming) return;
             _ = StopAsync();
             Stopped?.Invoke(reason ?? "Соединение с телевизором разорвано.");
         };

@@ -18,7 +18,7 @@ public static class PageTranslator
     /// order lists node indices by distance from the viewport, visible ones first (distance 0).
     /// </summary>
     private const string CollectScript = @"(() => {
-  if (window.__sellelixTr && window.__sellelixTr.done) { window.__sellelixTr.nodes.forEach((n, i) => { try { n.data = window.__sellelixTr.orig[i]; } catch (_) {} }); }
+  if (window.__sellelixTr && window.__sellelixTr.done) { window.__sellelixTr.nodes.forEach((n, i) => { try { n.data = window.__sellelixTr.orig[i]; } catch (_) {} }); document.title = window.__sellelixTr.title; }
   const skip = new Set(['SCRIPT', 'STYLE', 'NOSCRIPT', 'CODE', 'PRE', 'TEXTAREA', 'INPUT', 'SVG', 'IFRAME', 'KBD', 'SAMP', 'OPTION']);
   const w = document.createTreeWalker(document.body || document.documentElement, NodeFilter.SHOW_TEXT, {
     acceptNode(n) {

@@ -140,7 +140,7 @@ public static partial class SyncService
             local.Devices[st.DeviceId].Name = deviceName;
             local.Devices[st.DeviceId].Updated = same ? prev.Updated : now; // есть ли что-нибудь новее
         }
-        else local.Devices.Remove(st.DeviceId); // выгоняется с других устройств обычным объединением
+        else local.Devices.Remove(st.DeviceId); // с других устройств убирается в RunAsync после объединения
         local.Updated = now;
     }
 
@@ -296,6 +296,9 @@ public static partial class SyncService
             var l = await ui.InvokeAsync(() => local.Read(cats));
             Stamp(l, st, cats, remote, device, now);
             merged = Merge(l, remote, now);
+            // Merge keeps the server's copy of this device; one that shares no tabs drops it, so
+            // the pass writes and the other devices stop listing its tabs.
+            if (!cats.Tabs) merged.Devices.Remove(st.DeviceId);
             changed += await ui.InvokeAsync(() => local.Apply(merged, cats));
             // Nothing is written when the merge equals the remote content, except when version is
             // 0 and no document exists on the server yet.

@@ -74,8 +74,10 @@ public sealed class TabManager : ObservableObject
     public BrowserTab NewTab(string? url = null, bool activate = true, int? index = null,
                              string? title = null, bool restored = false, string? spaceId = null, bool pinned = false)
     {
-        var sid = spaceId ?? _space!.Id;
-        var space = Spaces.FirstOrDefault(s => s.Id == sid);
+        // A space id this window doesn't have (a tab moved from another window) falls back to the
+        // current space.
+        var space = Spaces.FirstOrDefault(s => s.Id == spaceId) ?? _space!;
+        var sid = space.Id;
         var tab = new BrowserTab(url ?? UrlHelper.NewTabUrl, title, restored)
         {
             SpaceId = sid, IsPrivate = space?.IsPrivate ?? false, IsPinned = pinned && !(space?.IsPrivate ?? false)

@@ -110,10 +110,17 @@ public partial class MainWindow : Window
         Governor.SetMinimizedAsync(false);
     }
 
+    /// <summary>
+    /// Exit closes every browser window, the secondary ones first so that their tabs move into the
+    /// primary and are saved with its session; the last one to close shuts the app down.
+    /// </summary>
     private void ExitApp()
     {
-        _exiting = true;
-        Close();
+        foreach (var w in Application.Current.Windows.OfType<MainWindow>().OrderBy(w => !w._isSecondary).ToList())
+        {
+            w._exiting = true;
+            w.Close();
+        }
     }
 
     private void DiscardSideAndOverlay()

@@ -241,7 +241,8 @@ namespace Sellelix.UI
             {
                 case "default": SystemIntegration.MakeDefaultBrowser(); break;
                 case "settings": OpenSettingsTab(); break;
-                case "legacy": OpenLegacySettings(); break;
+                // Posted so that the modal window does not run inside WebMessageReceived.
+                case "legacy": _ = Dispatcher.InvokeAsync(OpenLegacySettings); break;
                 case "wallpaper-pick": PickWallpaper(tab); break;
                 case "wallpaper-reset": SetWallpaper(tab, null); break;
             }

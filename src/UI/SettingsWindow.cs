@@ -22,7 +22,7 @@ public sealed class SettingsWindow : Window
     private readonly StackPanel _account = new();
 
     private readonly StackPanel _engineRow = new() { Orientation = Orientation.Horizontal };
-    private readonly TextBlock _status = new() { Foreground = Brush("DimBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new System.Windows.Thickness(0, 16, 0, 0) };
+    private readonly TextBlock _status = new() { Foreground = Brush("DimBrush"), FontSize = 12, TextWrapping = TextWrapping.Wrap, Margin = new System.Windows.Thickness(24, 8, 28, 12) };
     private readonly List<(Button Nav, FrameworkElement Panel)> _categories = new();
     private readonly ScrollViewer _contentScroll = new() { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     internal static readonly (string Name, string Url)[] Engines =
@@ -74,9 +74,13 @@ public sealed class SettingsWindow : Window
         Grid.SetColumn(nav, 0);
         layout.Children.Add(nav);
 
-        // Правая колонка: прокручиваемое содержимое
-        Grid.SetColumn(_contentScroll, 1);
-        layout.Children.Add(_contentScroll);
+        // Правая колонка: прокручиваемое содержимое и под ним строка состояния, общая для всех панелей
+        DockPanel right = new();
+        DockPanel.SetDock(_status, Dock.Bottom);
+        right.Children.Add(_status);
+        right.Children.Add(_contentScroll);
+        Grid.SetColumn(right, 1);
+        layout.Children.Add(right);
 
         // Панели категорий
         var p1 = CreatePanel("Основные"); PopulateGeneral(p1);
@@ -197,8 +201,6 @@ public sealed class SettingsWindow : Window
 
         Section(p, "Импорт");
         ButtonRow(p, "Импорт из другого браузера…", "Закладки и история из Chrome, Edge, Яндекса и Opera. Пароли перенесите через CSV в разделе паролей другого браузера.", ImportClick);
-
-        p.Children.Add(_status);
     }
 
     /// <summary>Внешний вид</summary>
