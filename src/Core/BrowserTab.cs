@@ -392,17 +392,17 @@ public sealed class BrowserTab : ObservableObject, IDisposable
                     deferral.Complete();
                     return;
                 }
-                popup.Close();
             }
             catch (Exception ex)
             {
                 if (Diag.Enabled) Diag.Log("Popup open error (" + uri + "): " + ex.Message);
-                popup?.Close();
             }
             finally
             {
                 try { deferral.Complete(); } catch { }
             }
+            // A popup that got no core, or failed, is closed before the link falls through.
+            popup?.Close();
         }
         // If the popup fails or has no core, this falls through and the link opens as a tab.
         e.Handled = true;

@@ -41,7 +41,7 @@ public static class LayoutHost
     const from = ru ? 'ru' : 'en', to = ru ? 'en' : 'ru';
     const c = ru ? conv(w, RU, EN) : conv(w, EN, RU);
     if (force) return { text: c, lang: to };
-    if (en && /^[a-z]{2,3}$/i.test(w)) return null; // short Latin abbreviations (pdf, tv) stay as typed
+    if (/^[a-z]{2,3}$/i.test(w)) return null; // short Latin abbreviations (pdf, tv) stay as typed
     const wrong = !possible(from, w) || (ru && w.length > 3 && ratio('ru', w) <= 0.2 && ratio('en', c) >= 0.35);
     return wrong && possible(to, c) ? { text: c, lang: to } : null;
   };

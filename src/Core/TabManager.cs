@@ -80,7 +80,7 @@ public sealed class TabManager : ObservableObject
         var sid = space.Id;
         var tab = new BrowserTab(url ?? UrlHelper.NewTabUrl, title, restored)
         {
-            SpaceId = sid, IsPrivate = space?.IsPrivate ?? false, IsPinned = pinned && !(space?.IsPrivate ?? false)
+            SpaceId = sid, IsPrivate = space.IsPrivate, IsPinned = pinned && !space.IsPrivate
         };
         Hook(tab);
 
