@@ -15,8 +15,8 @@ public static class LayoutHost
     /// Top frame only. On the first focus in a text field the page asks the host whether AutoLayout is on
     /// ({sellelix:'kb', t:'hi'} → {sellelix:'kb', on}); a fix posts {sellelix:'kb', lang:'ru'|'en'}.
     /// An automatic fix needs the word to be impossible as typed (no vowel, a sign inside an English word,
-    /// a Russian letter pattern that does not occur) and possible in the other layout; a Latin word of
-    /// two or three letters with no sign stays as typed until Pause.
+    /// a Russian letter pattern that does not occur) and possible in the other layout; a Latin or Cyrillic
+    /// word of two or three letters with no sign stays as typed until Pause.
     /// </summary>
     private const string Script = """
 (() => {
@@ -41,7 +41,7 @@ public static class LayoutHost
     const from = ru ? 'ru' : 'en', to = ru ? 'en' : 'ru';
     const c = ru ? conv(w, RU, EN) : conv(w, EN, RU);
     if (force) return { text: c, lang: to };
-    if (/^[a-z]{2,3}$/i.test(w)) return null; // short Latin abbreviations (pdf, tv) stay as typed
+    if (/^([a-z]{2,3}|[а-яё]{2,3})$/i.test(w)) return null; // short abbreviations (pdf, tv, кг, шт) stay as typed
     const wrong = !possible(from, w) || (ru && w.length > 3 && ratio('ru', w) <= 0.2 && ratio('en', c) >= 0.35);
     return wrong && possible(to, c) ? { text: c, lang: to } : null;
   };
