@@ -249,7 +249,9 @@ public sealed class BrowserTab : ObservableObject, IDisposable
     public Task EnsureCreatedAsync(Panel host)
     {
         // The creation task is cached, so repeated calls share one view. DisposeView clears it, so
-        // a discarded tab builds a new view on the next call.
+        // a discarded tab builds a new view on the next call; a view whose start failed is
+        // disposed here the same way, so the next call tries again.
+        if (_initTask is { IsFaulted: true }) DisposeView();
         if (_initTask != null) return _initTask;
         View = new WebView2
         {
@@ -304,7 +306,7 @@ public sealed class BrowserTab : ObservableObject, IDisposable
     {
         // Non-web schemes (mailto:, tg:, ...) go to the system handler once the user confirms.
         if (Uri.TryCreate(e.Uri, UriKind.Absolute, out var target) &&
-            target.Scheme is not ("http" or "https" or "about" or "data" or "javascript" or "file" or "chrome-extension"))
+            target.Scheme is not ("http" or "https" or "about" or "data" or "blob" or "javascript" or "file" or "chrome-extension"))
         {
             e.Cancel = true;
             var external = e.Uri;
@@ -374,6 +376,9 @@ public sealed class BrowserTab : ObservableObject, IDisposable
         if ((features != null && (features.HasSize || !features.ShouldDisplayToolbar || !features.ShouldDisplayMenuBar)) || IsAuthOrPopupUrl(uri))
         {
             var deferral = e.GetDeferral();
+            // Handled is set before the deferral can complete, so a popup that fails opens no
+            // default WebView2 window besides the tab below.
+            e.Handled = true;
             PopupWindow? popup = null;
             try
             {
