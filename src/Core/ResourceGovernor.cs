@@ -90,7 +90,7 @@ public sealed class ResourceGovernor : ObservableObject
         // The name is updated even when the state is unchanged, so a switch between games is
         // shown.
         _gameName = on ? gameName : null;
-        if (_gaming == on) return;
+        if (_gaming == on) { OnPropertyChanged(nameof(GameName)); return; }
         _gaming = on;
         OnPropertyChanged(nameof(IsGaming));
         OnPropertyChanged(nameof(IsEconomy));
@@ -354,8 +354,8 @@ public sealed class ResourceGovernor : ObservableObject
             await DiscardAsync(t, low ? "system-memory" : "budget");
             await Task.Delay(700);
             UsedMb = await MeasureAsync();
-            // Stops only when both the tab budget and 15% free system memory are met.
-            if (UsedMb <= limit && SmartTabs.FreeMemoryFraction() >= 0.15) break;
+            // Stops once the tab budget is met and, in smart mode, 15% free system memory too.
+            if (UsedMb <= limit && (!smart || SmartTabs.FreeMemoryFraction() >= 0.15)) break;
         }
 
         // Step 3 – if skeletonising tabs didn't help, browser processes keep the pages:

@@ -317,13 +317,20 @@ public sealed class TabManager : ObservableObject
 
     public void RenameSpace(Space s, string name, string icon) { s.Name = name; s.Icon = icon; }
 
-    /// <summary>Tabs of a removed space move to the first remaining one instead of being lost.</summary>
+    /// <summary>Tabs of a removed space move to the first remaining one of the same kind instead of being lost.</summary>
     public bool RemoveSpace(Space s)
     {
-        // The last space can never be removed.
-        if (Spaces.Count < 2) return false;
-        var target = Spaces.First(x => !ReferenceEquals(x, s));
-        foreach (var t in Tabs.Where(t => t.SpaceId == s.Id)) t.SpaceId = target.Id;
+        // The last space can never be removed, nor the last non-private one, which Snapshot saves
+        // as the active space when a private one is shown.
+        if (Spaces.Count < 2 || (!s.IsPrivate && !Spaces.Any(x => !x.IsPrivate && !ReferenceEquals(x, s)))) return false;
+        // Tabs go to a space of the same kind when one remains; otherwise they cross the
+        // public/private line as in MoveToSpace, and the web view has to go.
+        var target = Spaces.FirstOrDefault(x => !ReferenceEquals(x, s) && x.IsPrivate == s.IsPrivate) ?? Spaces.First(x => !ReferenceEquals(x, s));
+        foreach (var t in Tabs.Where(t => t.SpaceId == s.Id))
+        {
+            t.SpaceId = target.Id;
+            if (t.IsPrivate != target.IsPrivate) { t.Discard(force: true); t.IsPrivate = target.IsPrivate; }
+        }
         bool wasCurrent = ReferenceEquals(s, _space);
         Spaces.Remove(s);
         if (wasCurrent) SwitchSpace(target);
@@ -432,9 +439,9 @@ public sealed class TabManager : ObservableObject
         foreach (var st in tabs)
         {
             var u = st.Url;
-            if (u.StartsWith("file:", System.StringComparison.OrdinalIgnoreCase) ||
-                u.EndsWith(".html", System.StringComparison.OrdinalIgnoreCase) ||
-                u.EndsWith(".htm", System.StringComparison.OrdinalIgnoreCase))
+            // A bare Windows path normalises to file:, so only local files are deduplicated, not
+            // remote pages whose address ends in .html.
+            if (UrlHelper.Normalize(u).StartsWith("file:", System.StringComparison.OrdinalIgnoreCase))
             {
                 // Compared after normalising and ignoring case, so spellings that differ only in
                 // that form count as one file.
