@@ -380,7 +380,7 @@ public sealed class LanlavexAccount {
             if (r.IsSuccessStatusCode)
                 return await r.Content.ReadAsByteArrayAsync();
             // The bearer token is sent only to BaseUrl addresses, never to outside avatar hosts.
-            if (url.StartsWith(BaseUrl, StringComparison.OrdinalIgnoreCase) && await EnsureAccessAsync(false)) {
+            if (url.StartsWith(BaseUrl + "/", StringComparison.OrdinalIgnoreCase) && await EnsureAccessAsync(false)) {
                 using var req = new HttpRequestMessage(HttpMethod.Get, url);
                 req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", _access);
                 using var rr = await Http.SendAsync(req);

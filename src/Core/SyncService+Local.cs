@@ -61,9 +61,9 @@ public static partial class SyncService
             if (c.Bookmarks)
             {
                 // ToDictionary throws if two merged bookmarks share a URL; MergeList keys by URL,
-                // so they are unique.
+                // so they are unique. Bookmarks without a URL were never read, so they stay.
                 var want = m.Bookmarks.ToDictionary(b => b.Url, b => b);
-                foreach (var b in library.Bookmarks.Where(b => !want.ContainsKey(b.Url)).ToList())
+                foreach (var b in library.Bookmarks.Where(b => !string.IsNullOrWhiteSpace(b.Url) && !want.ContainsKey(b.Url)).ToList())
                     { library.Bookmarks.Remove(b); changed++; }
                 foreach (var b in m.Bookmarks)
                 {

@@ -326,7 +326,8 @@ public static partial class SyncService
                 version = resp.Doc.RootElement.GetProperty("version").GetInt64();
                 remote = Open(resp.Doc.RootElement, key, out mismatch) ?? new Doc();
                 if (mismatch) { KeyMismatch = true; return new Result { Text = "Данные на сервере зашифрованы другим ключом. Можно начать синхронизацию заново." }; }
-                continue;
+                // The last conflict ends as a failed write below, so nothing unwritten is saved as synced.
+                if (attempt < MaxAttempts - 1) continue;
             }
             if (resp.Status == HttpStatusCode.RequestEntityTooLarge)
                 return new Result { Text = "Данных слишком много для синхронизации (больше 5 МБ)." };

@@ -1,5 +1,8 @@
+using System.Collections.Concurrent;
 using System.IO;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 using Sellelix.Core;
 using Sellelix.Stubs;
@@ -76,6 +79,34 @@ public sealed class LanlavexAccountTests(LanlavexFixture f) : TempAppRoot, IClas
         Assert.Equal(revoked + 1, f.Server.Revoked.Count);
         Assert.False(Account.SignedIn);
         Assert.Equal("", Account.SyncKey);
+    }
+
+    [Fact]
+    public async Task Avatar_OnAHostThatOnlyBeginsWithTheServiceHost_GetsNoToken()
+    {
+        Assert.Null(await f.SignInAsync());
+        var probe = new TcpListener(IPAddress.Parse("127.0.0.10"), 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var outside = new HttpListener();
+        outside.Prefixes.Add($"http://127.0.0.10:{port}/");
+        outside.Start();
+        var auth = new ConcurrentQueue<string>();
+        _ = Task.Run(async () =>
+        {
+            while (outside.IsListening)
+            {
+                try { var ctx = await outside.GetContextAsync(); auth.Enqueue(ctx.Request.Headers["Authorization"] ?? ""); ctx.Response.StatusCode = 404; ctx.Response.Close(); }
+                catch { return; }
+            }
+        });
+
+        LanlavexAccount.BaseUrl = "http://127.0.0.1";
+        try { Assert.Null(await Account.DownloadAsync($"http://127.0.0.10:{port}/tester.png")); }
+        finally { LanlavexAccount.BaseUrl = f.Server.BaseUrl; }
+
+        Assert.Equal(new[] { "" }, auth);
     }
 
     [Fact]

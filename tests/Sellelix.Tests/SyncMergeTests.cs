@@ -8,7 +8,7 @@ using static Sellelix.Core.SyncService;
 namespace Sellelix.Tests;
 
 /// <summary>
-/// The sync pass's own steps (Stamp, Merge, Encrypt, Decrypt) as RunAsync takes them, between two devices and the
+/// The sync pass's own steps (Read, Stamp, Merge, Apply, Encrypt, Decrypt) as RunAsync takes them, between two devices and the
 /// LANLAVEX stand-in; RunAsync itself needs the WPF dispatcher.
 /// </summary>
 [Collection("AppPaths")]
@@ -78,5 +78,22 @@ public sealed class SyncMergeTests(LanlavexFixture f) : TempAppRoot, IClassFixtu
         Assert.Equal(("bm", "https://a.ru/", t + 3000), (tomb.Kind, tomb.Key, tomb.At));
         Assert.Equal(new[] { "PC-A", "PC-B" }, merged.Devices.Values.Select(x => x.Name).Order());
         Assert.Equal(HttpStatusCode.NotModified, unchanged);
+    }
+
+    [Fact]
+    public void ApplyingBookmarks_KeepsABookmarkWithoutAUrl()
+    {
+        var lib = new Library();
+        lib.Bookmarks.Add(new PageEntry { Title = "Без адреса", Url = "" });
+        lib.Bookmarks.Add(new PageEntry { Title = "A", Url = "https://a.ru/" });
+        var st = new State();
+        var local = new SyncService.Local(lib, null!, null!, new SellelixSettings(), st);
+        var bookmarks = new Categories(true, false, false, false, false, false);
+        var doc = local.Read(bookmarks);
+        Stamp(doc, st, bookmarks, new Doc(), "PC", 42);
+
+        local.Apply(Merge(doc, new Doc(), 42), bookmarks);
+
+        Assert.Equal(new[] { "Без адреса", "A" }, lib.Bookmarks.Select(b => b.Title));
     }
 }
