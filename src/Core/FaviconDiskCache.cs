@@ -41,7 +41,7 @@ public static class FaviconDiskCache
         
         if (Uri.TryCreate(input, UriKind.Absolute, out var uri))
         {
-            var host = uri.Host.Replace("www.", "").Trim().ToLowerInvariant();
+            var host = (uri.Host.StartsWith("www.") ? uri.Host[4..] : uri.Host).Trim().ToLowerInvariant();
             // Empty hosts and the app's own "SELLELIX" / "sellelix.local" hosts yield an empty key, which
             // every caller treats as "do not cache".
             if (string.IsNullOrWhiteSpace(host) ||

@@ -193,10 +193,10 @@ public static class SystemIntegration
             try { File.Delete(Path.Combine(dir, "SELLELIX.lnk")); } catch { }
 
         var exeDir = Path.GetDirectoryName(ExePath);
-        // Self-deletion runs only when the EXE sits under a path containing "Programs"; the ping
+        // Self-deletion runs only when the EXE sits in InstallDir itself; the ping
         // waits about two seconds so this process can exit and release its files before rd removes
         // the folder.
-        if (!string.IsNullOrEmpty(exeDir) && exeDir.Contains("Programs", StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(exeDir) && string.Equals(exeDir, InstallDir, StringComparison.OrdinalIgnoreCase))
         {
             try
             {

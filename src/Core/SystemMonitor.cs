@@ -69,6 +69,8 @@ public sealed class SystemMonitor : ObservableObject
         // count as the first again.
         _users = 0;
         _timer.Stop();
+        // A GPU sample still running uses the counters; its continuation releases them when it ends.
+        if (_gpuBusy) return;
         foreach (var c in _gpuCounters)
             c.Dispose();
         _gpuCounters = [];
@@ -108,6 +110,7 @@ public sealed class SystemMonitor : ObservableObject
         _ = Task.Run(() => SampleGpu(refresh)).ContinueWith(t =>
         {
             _gpuBusy = false;
+            if (_users == 0) { Release(); return; }
             // Drops a result that arrives after the last subscriber has released the sampler.
             if (t.IsCompletedSuccessfully && _users > 0)
                 Gpu = t.Result;
