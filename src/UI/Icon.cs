@@ -46,7 +46,7 @@ public sealed class Icon : Viewbox
         Width = Height = 18;
         Stretch = Stretch.Uniform;
         // обводка на холсте 24×24 после масштабирования Viewbox выглядит неровно,
-        // поэтому иконки рисуем заливкой без обводки
+        // поэтому залитые иконки (Filled) рисуем без обводки; контурные обводит UpdateFill
         _path.Stroke = null; _path.StrokeThickness = 0;
         UpdateFill();
     }
@@ -58,9 +58,11 @@ public sealed class Icon : Viewbox
 
     private void UpdateFill()
     {
-        // Fill is bound to this control's Foreground whatever Filled is, so a colour set on the
-        // icon or inherited from a parent repaints it. Each call replaces the previous binding.
-        _path.SetBinding(Shape.FillProperty,
-            new System.Windows.Data.Binding { Path = new PropertyPath(TextElement.ForegroundProperty), Source = this });
+        // A filled icon fills the path and an outline one strokes it, either bound to this control's
+        // Foreground, so a colour set on the icon or inherited from a parent repaints it. Each call
+        // replaces the previous binding and clears the other brush.
+        var brush = new System.Windows.Data.Binding { Path = new PropertyPath(TextElement.ForegroundProperty), Source = this };
+        if (Filled) { _path.SetBinding(Shape.FillProperty, brush); _path.Stroke = null; }
+        else { _path.SetBinding(Shape.StrokeProperty, brush); _path.Fill = null; _path.StrokeThickness = StrokeWidth; }
     }
 }

@@ -184,7 +184,7 @@ public partial class MainWindow
         {
             Style = (Style)FindResource("RailToggle"),
             ToolTip = title,
-            Content = new Icon { Data = geo, Size = 20 }
+            Content = new Icon { Data = geo, Size = 20, Filled = true }
         };
         AutomationPropertiesHelper.SetName(btn, title);
         btn.Click += (_, _) => ToggleSide(id);
