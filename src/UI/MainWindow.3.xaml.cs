@@ -22,9 +22,11 @@ public partial class MainWindow : Window
 {
     // ================ Сохранение сессии ================
 
-    public static void SaveAllSessions()
+    public static void SaveAllSessions(MainWindow? closing = null)
     {
-        var all = Application.Current?.Windows.OfType<MainWindow>().ToList();
+        // A closing window whose tabs were moved into another window is left out, so they are
+        // saved once, under the window that took them.
+        var all = Application.Current?.Windows.OfType<MainWindow>().Where(w => w != closing).ToList();
         if (all == null || all.Count == 0) return;
 
         // The primary window's bounds are the ones remembered, and the active tab and space come
@@ -170,6 +172,7 @@ public partial class MainWindow : Window
         }
 
         var others = Application.Current.Windows.OfType<MainWindow>().Where(w => w != this).ToList();
+        bool moved = false;
 
         if (_isSecondary)
         {
@@ -177,6 +180,7 @@ public partial class MainWindow : Window
             var primary = others.FirstOrDefault(w => !w._isSecondary) ?? others.FirstOrDefault();
             if (primary != null)
             {
+                moved = true;
                 // Private tabs are not migrated; they close with this window. Migrated tabs open
                 // in the background and keep title, pin and space.
                 foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
@@ -192,6 +196,16 @@ public partial class MainWindow : Window
             // The promoted window becomes primary before the session is saved, so it owns tray and
             // settings from here on.
             next._isSecondary = false;
+            // The tray icon and hotkey are made anew for it, so a later close to tray can still be
+            // undone; this window's hotkey is freed first so Alt+E can be registered again.
+            _hotkey?.Dispose();
+            next._hotkey = new HotkeyService(next);
+            next._hotkey.Pressed += delegate { next._overlay.Toggle(next._detector.Current); };
+            next._hotkey.RegisterDefault();
+            next._tray = new TrayService(() => next.ShowFromTray(), () => { next.ShowFromTray(); next.Tabs.NewTab(); next.FocusAddress(); },
+                () => next._overlay.Toggle(next._detector.Current), next.ExitApp);
+            next._tray.BalloonClicked += delegate { next.ShowFromTray(); if (next._notifySite != null) next.OpenSide(next._notifySite); };
+            moved = true;
             foreach (var tb in Tabs.Tabs.Where(tb => !tb.IsPrivate).ToList())
             {
                 next.Tabs.NewTab(tb.PersistUrl, activate: false, title: tb.Title, pinned: tb.IsPinned, spaceId: tb.SpaceId);
@@ -199,8 +213,8 @@ public partial class MainWindow : Window
         }
 
         // Saving runs after migration so the moved tabs are written under their new window; this
-        // window's own tabs are still in the list until DisposeAll.
-        SaveAllSessions();
+        // window is left out once its tabs were moved, else its own tabs are saved as they are.
+        SaveAllSessions(moved ? this : null);
         // Tray, hotkey, detector, pending sync and settings belong to the primary window only.
         if (!_isSecondary)
         {
@@ -331,9 +345,9 @@ public partial class MainWindow : Window
     {
         Native.GetCursorPos(out var p);
         double dpi = VisualTreeHelper.GetDpi(this).DpiScaleX;
-        // Width is limited to 260 to 70% of the window, but never below 300 at the top, e.g. a
-        // 1000-wide window allows up to 700.
-        double max = Math.Max(300, ActualWidth * 0.7);
+        // Width is limited to 260 to 70% of the window, but never below 300 nor above SideWidth's
+        // 900 at the top, e.g. a 1000-wide window allows up to 700.
+        double max = Math.Min(900, Math.Max(300, ActualWidth * 0.7));
         double w = Math.Clamp(_gripStartWidth + (p.X - _gripStartX) / dpi, 260, max);
         _settings.SidePanelWidth = w;
         SidePanel.Width = w;
@@ -499,6 +513,9 @@ public partial class MainWindow : Window
         if (tab != Tabs.Active) return;
         if (tab.IsLoading)
         {
+            // Other property changes during the same load leave the running animation alone.
+            if (_progressTab == tab) return;
+            _progressTab = tab;
             PageProgressBar.Visibility = Visibility.Visible;
             // Loading has no real progress value; the bar eases from 15 to 85 over 2.5 s and waits
             // there.
@@ -507,6 +524,7 @@ public partial class MainWindow : Window
         }
         else
         {
+            _progressTab = null;
             var complete = new DoubleAnimation { To = 100, Duration = TimeSpan.FromMilliseconds(200) };
             complete.Completed += (_, _) =>
             {

@@ -48,6 +48,7 @@ namespace Sellelix.UI
         private readonly string _startUrl;
         private HotkeyService _hotkey;
         private BrowserTab? _watchedTab;
+        private BrowserTab? _progressTab;   // the tab whose load the progress bar is animating
         private string? _sideMode;
         private BudgetWindow? _budgetWindow;
         private bool _suppressSuggestions;
