@@ -68,6 +68,7 @@ public sealed class SellelixSettings
     public string CastQuality { get; set; } = "Auto";
     public bool CastAudio { get; set; } = true;                // capture desktop/tab audio
     public string LastCastDeviceId { get; set; } = "";         // remembered cast receiver, preselected next time
+    public bool RememberCastDevice { get; set; } = true;       // preselect LastCastDeviceId in the cast window
     public double WindowLeft { get; set; } = double.NaN;
     public double WindowTop { get; set; } = double.NaN;
     public double WindowWidth { get; set; } = 1280;

@@ -256,7 +256,7 @@ public sealed class CastDialog : Window
         _discoveryStatus.Text = $"Найдено устройств: {devices.Count}";
 
         // Pre-select the last used device, or the only one if just one is known.
-        var lastId = App.Settings.LastCastDeviceId;
+        var lastId = App.Settings.RememberCastDevice ? App.Settings.LastCastDeviceId : "";
         CastDevice? selected = null;
         foreach (var dev in devices)
         {

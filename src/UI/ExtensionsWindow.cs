@@ -168,8 +168,8 @@ public sealed class ExtensionsWindow : Window
 
     private async Task RefreshAsync()
     {
-        // Cards are cleared before any await, so each call rebuilds the list from scratch and
-        // entries from earlier calls do not pile up.
+        // Cards are cleared before any await and again once the list arrives, so each call rebuilds
+        // the list from scratch and entries from earlier or overlapping calls do not pile up.
         _list.Children.Clear();
         var profile = _profile();
         if (profile == null)
@@ -180,6 +180,7 @@ public sealed class ExtensionsWindow : Window
         try
         {
             var items = await profile.GetBrowserExtensionsAsync();
+            _list.Children.Clear();
             // The placeholder shows only when the status line is empty, so a message left by an
             // install or removal just before this refresh is not overwritten.
             if (items.Count == 0 && _status.Text.Length == 0) _status.Text = "Расширений пока нет.";
@@ -199,14 +200,16 @@ public sealed class ExtensionsWindow : Window
                 DockPanel.SetDock(remove, Dock.Right);
                 remove.Click += async (_, _) =>
                 {
-                    // Errors are swallowed so the list is always rebuilt; the next refresh shows
-                    // whether the extension is really gone.
-                    try { await ext.RemoveAsync(); }
-                    catch { }
-                    // The folder is looked up before removal and deleted even if RemoveAsync
-                    // threw, so files go away while WebView2 may still list the entry; delete
-                    // errors are ignored.
-                    if (found != null) try { Directory.Delete(found.Value.Folder, true); } catch { }
+                    // A failed removal is shown in the status line and the list is always rebuilt;
+                    // the next refresh shows whether the extension is really gone.
+                    try
+                    {
+                        await ext.RemoveAsync();
+                        // The folder is looked up before removal and deleted only once WebView2 has
+                        // dropped the entry; delete errors are ignored.
+                        if (found != null) try { Directory.Delete(found.Value.Folder, true); } catch { }
+                    }
+                    catch (Exception ex) { _status.Text = "Не получилось удалить: " + ex.Message; }
                     await RefreshAsync();
                 };
                 var on = new CheckBox { Style = St("Switch"), IsChecked = ext.IsEnabled, Content = ext.Name,

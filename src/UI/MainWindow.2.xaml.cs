@@ -751,7 +751,11 @@ public partial class MainWindow : Window
 
 	private void SaveSession()
 	{
-		RememberBounds();
+		// Only the primary window's bounds are remembered; a secondary one would overwrite them.
+		if (!_isSecondary)
+		{
+			RememberBounds();
+		}
 		SaveAllSessions();
 	}
 }

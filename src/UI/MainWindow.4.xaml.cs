@@ -653,6 +653,8 @@ public partial class MainWindow : Window
             // OnLoad reads the whole file at EndInit, so the file is not held open and can be
             // overwritten on the next download. Freeze makes the image read-only.
             img.CacheOption        = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+            // The file is rewritten under the same path, so the image cache keyed by it is skipped.
+            img.CreateOptions      = System.Windows.Media.Imaging.BitmapCreateOptions.IgnoreImageCache;
             // Only the width is fixed, so the height is scaled to keep the image's proportions.
             img.DecodePixelWidth   = 64;
             img.UriSource          = new Uri(AvatarFile);

@@ -154,16 +154,16 @@ public partial class MainWindow : Window
         if (url == "") return;
         string host = UrlHelper.Host(url);
         // An index out of range is treated as an add, not an edit.
-        var item = index >= 0 && index < _settings.QuickSites.Count
-            ? _settings.QuickSites[index] : new QuickSite();
+        bool add = index < 0 || index >= _settings.QuickSites.Count;
+        var item = add ? new QuickSite() : _settings.QuickSites[index];
         item.Url = url;
         item.Title = string.IsNullOrWhiteSpace(title) ? host : title.Trim();
         string? icon = await FaviconService.GetAsync(url);
         if (icon != null) item.Icon = icon;
-        else if (index < 0) item.Icon = "";
+        else if (add) item.Icon = "";
         // Adding to the list happens after the await, so the new site is appended at the end even
         // if the list changed meanwhile.
-        if (index < 0) _settings.QuickSites.Add(item);
+        if (add) _settings.QuickSites.Add(item);
         App.SaveSettings();
         SendNewTabData(tab);
     }

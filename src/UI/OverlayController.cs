@@ -365,6 +365,8 @@ public sealed class OverlayController : ObservableObject, IDisposable
         _clock.Stop();
         SyncProfile();
         foreach (OverlayPage p in Pages) p.Dispose();
+        // A badge still shown (pinned while a game runs) gives back its hold on the shared monitor.
+        HideMonitor(force: true);
         _panel?.Close(); _dim?.Close(); _mon?.Close();
     }
 }

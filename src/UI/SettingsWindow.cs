@@ -226,7 +226,7 @@ public sealed class SettingsWindow : Window
         Toggle(p, "Передавать звук на телевизор", "При трансляции вкладки или экрана звук передаётся на телевизор или приставку.",
             () => _s.CastAudio, v => _s.CastAudio = v);
         Toggle(p, "Запоминать последнее устройство", "При следующем открытии окна трансляции выбранный телевизор подставится автоматически.",
-            () => !string.IsNullOrEmpty(_s.LastCastDeviceId), v => { if (!v) _s.LastCastDeviceId = ""; });
+            () => _s.RememberCastDevice, v => { _s.RememberCastDevice = v; if (!v) _s.LastCastDeviceId = ""; });
     }
 
     /// <summary>Производительность</summary>
