@@ -139,8 +139,12 @@ public sealed class CastChannel : IAsyncDisposable
         }
         finally
         {
-            Close();
-            Disconnected?.Invoke(error);
+            // A loop whose connection a later ConnectAsync has replaced leaves the new one alone.
+            if (_cts?.Token == ct)
+            {
+                Close();
+                Disconnected?.Invoke(error);
+            }
         }
     }
 

@@ -70,6 +70,24 @@ public sealed class CastSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task Reconnect_WhileTheOldReadLoopFinishes_KeepsTheNewChannel()
+    {
+        await using var session = new CastSession(_device);
+        var inHandler = new TaskCompletionSource();
+        using var release = new ManualResetEventSlim();
+        // The first status holds the old read loop in its handler until the new channel is up.
+        session.VolumeChanged += (_, _) => { if (inHandler.TrySetResult()) release.Wait(); };
+        await session.ConnectAsync();
+        await inHandler.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await session.ConnectAsync();
+        release.Set();
+
+        await session.LaunchAppAsync(CastSession.AppIdDefaultMedia);
+
+        Assert.True(session.IsConnected);
+    }
+
+    [Fact]
     public async Task Fallback_LoadsTheStreamIntoTheDefaultMediaReceiver()
     {
         await using var session = new CastSession(_device);
