@@ -158,6 +158,9 @@ public sealed class CastReceiver : IDisposable
                     return [(dst, ns, new JsonObject { ["type"] = "PONG" })];
                 case ("receiver", "GET_STATUS"):
                     break;
+                // As a real receiver does, an app id it does not run is refused.
+                case ("receiver", "LAUNCH") when (string?)m["appId"] is not ("0F5096E8" or "CC1AD845" or "674A0243"):
+                    return [("receiver-0", ns, new JsonObject { ["type"] = "LAUNCH_ERROR", ["reason"] = "NOT_FOUND", ["requestId"] = id })];
                 case ("receiver", "LAUNCH"):
                     int n = ++_launches;
                     _app = new App((string?)m["appId"] ?? "", Guid.NewGuid().ToString(), "web-" + n);

@@ -98,9 +98,9 @@ namespace Sellelix.Core
                 }
             }
 
-            // The check covers only TransportId. A transport left over from an earlier status is
-            // accepted here.
-            if (TransportId == null)
+            // The transport must belong to the requested app. One left over from another app's
+            // earlier status means the launch failed.
+            if (CurrentAppId != appId || TransportId == null)
                 throw new InvalidOperationException($"Приложение {appId} не запустилось или устройство отклонило запуск.");
 
             // Connecting to the transport is required so media control messages are routed correctly

@@ -70,6 +70,16 @@ public sealed class CastSessionTests : IDisposable
     }
 
     [Fact]
+    public async Task Launch_RefusedWhileAnotherAppRuns_Fails()
+    {
+        await using var session = new CastSession(_device);
+        await session.ConnectAsync();
+        await session.LaunchAppAsync(CastSession.AppIdMirroring);
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => session.LaunchAppAsync("00000000"));
+    }
+
+    [Fact]
     public async Task Reconnect_WhileTheOldReadLoopFinishes_KeepsTheNewChannel()
     {
         await using var session = new CastSession(_device);
