@@ -84,8 +84,7 @@ public sealed class CastStreamer : IAsyncDisposable
         {
             // StopAsync closes the session too; a disconnect once the stream is stopping is its own.
             if (!IsStreaming) return;
-            _ = StopAsync();
-            Stopped?.Invoke(reason ?? "Соединение с телевизором разорвано.");
+            _ = StopAsync(reason ?? "Соединение с телевизором разорвано.");
         };
 
         await session.ConnectAsync(8000, ct).ConfigureAwait(false);
@@ -173,6 +172,12 @@ public sealed class CastStreamer : IAsyncDisposable
         catch (Exception ex)
         {
             Diag.Log($"[CastStreamer] Ошибка инициализации MfH264Encoder: {ex.Message}");
+            // Mirroring sends no video without the encoder, so the start fails and the device is let go.
+            if (mirroringSuccess)
+            {
+                await StopAsync().ConfigureAwait(false);
+                throw;
+            }
         }
 
         // 4. Инициализируем аудио захват/кодер если включено
@@ -339,7 +344,8 @@ public sealed class CastStreamer : IAsyncDisposable
         }
     }
 
-    public async Task StopAsync()
+    /// <summary>Stops the cast and raises Stopped once: null for a stop asked for, else the reason.</summary>
+    public async Task StopAsync(string? reason = null)
     {
         if (!IsStreaming && _session == null) return;
 
@@ -395,7 +401,7 @@ public sealed class CastStreamer : IAsyncDisposable
         }
 
         UpdateStatus("Трансляция остановлена.");
-        Stopped?.Invoke(null);
+        Stopped?.Invoke(reason);
     }
 
     private void UpdateStatus(string text)
