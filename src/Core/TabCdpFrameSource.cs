@@ -14,6 +14,8 @@ namespace Sellelix.Core
         private readonly BrowserTab _tab;
         private CancellationTokenSource? _cts;
         private Task? _loopTask;
+        // The tab's own keep-awake value from before StartAsync, put back by StopAsync.
+        private bool _keepAwake;
 
         public event Action<RawVideoFrame>? FrameArrived;
 
@@ -37,6 +39,7 @@ namespace Sellelix.Core
             if (IsRunning) return Task.CompletedTask;
             IsRunning = true;
             _tab.IsCasting = true;
+            _keepAwake = _tab.KeepAwake;
             _tab.KeepAwake = true; // wake lock: каст — явное действие, экран не гаснет
             _cts = new CancellationTokenSource();
             // The loop runs on the thread pool. Only reading Core and the capture call hop to the
@@ -50,6 +53,7 @@ namespace Sellelix.Core
             if (!IsRunning) return;
             IsRunning = false;
             _tab.IsCasting = false;
+            _tab.KeepAwake = _keepAwake;
 
             // Cancelling also interrupts the pending Task.Delay. Awaiting the loop afterwards
             // means no frame is raised once StopAsync has returned.
@@ -80,7 +84,11 @@ namespace Sellelix.Core
                                     await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, ms);
                                     return true;
                                 }
-                                catch { return false; }
+                                catch (Exception ex)
+                                {
+                                    Diag.Log($"[TabCdpFrameSource] Ошибка снимка вкладки: {ex.Message}");
+                                    return false;
+                                }
                             }).Task.Unwrap().ConfigureAwait(false);
 
                         if (ok && ms.Length > 0)
