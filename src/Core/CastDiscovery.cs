@@ -189,9 +189,10 @@ namespace Sellelix.Core
                 .ToList();
 
             // Один основной сокет: привязка к INADDR_ANY + join на все LAN-адреса.
+            Socket? mainSock = null;
             try
             {
-                var sock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                var sock = mainSock = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 sock.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                 // ReuseAddress must be set before Bind so that port 5353 can be shared with other
                 // mDNS responders on the host.
@@ -215,7 +216,8 @@ namespace Sellelix.Core
                 }
                 _sockets.Add(sock);
             }
-            catch { }
+            // A socket that could not take port 5353 is closed, not left open.
+            catch { mainSock?.Dispose(); }
 
             // Дополнительные сокеты для каждого адреса интерфейса.
             foreach (var nic in ifaces)

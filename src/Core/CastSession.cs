@@ -217,7 +217,9 @@ namespace Sellelix.Core
                 tcs.TrySetCanceled(ct);
             });
 
-            await SendJsonAsync(destinationId, ns, payloadObj, ct).ConfigureAwait(false);
+            // A request that could not be sent leaves no pending entry behind.
+            try { await SendJsonAsync(destinationId, ns, payloadObj, ct).ConfigureAwait(false); }
+            catch { lock (_reqLock) { _pendingRequests.Remove(id); } throw; }
 
             // Each request waits at most 10 seconds for a reply with a matching requestId. On
             // timeout the entry is removed, so a later reply to it is discarded.
@@ -229,6 +231,8 @@ namespace Sellelix.Core
                 {
                     _pendingRequests.Remove(id);
                 }
+                // The delay also ends when the caller cancels; that is a cancellation, not a timeout.
+                ct.ThrowIfCancellationRequested();
                 throw new TimeoutException($"Таймаут запроса к {destinationId} ({ns})");
             }
 
@@ -334,7 +338,7 @@ namespace Sellelix.Core
             {
                 // The first application that is not the idle screen is taken as the active one.
                 // When only the idle screen runs, the stored app, session and transport ids are
-                // left unchanged rather than cleared.
+                // cleared, since the app they belonged to has stopped.
                 JsonNode? app = apps.FirstOrDefault(a => a?["isIdleScreen"]?.GetValue<bool>() != true);
                 if (app != null)
                 {
@@ -347,6 +351,12 @@ namespace Sellelix.Core
                     {
                         StatusChanged?.Invoke(statusText);
                     }
+                }
+                else
+                {
+                    CurrentAppId = null;
+                    SessionId = null;
+                    TransportId = null;
                 }
             }
         }
