@@ -439,13 +439,13 @@ public sealed class TabManager : ObservableObject
         foreach (var st in tabs)
         {
             var u = st.Url;
+            // Compared after normalising and ignoring case, so spellings that differ only in
+            // that form count as one file.
+            var n = UrlHelper.Normalize(u);
             // A bare Windows path normalises to file:, so only local files are deduplicated, not
             // remote pages whose address ends in .html.
-            if (UrlHelper.Normalize(u).StartsWith("file:", System.StringComparison.OrdinalIgnoreCase))
+            if (n.StartsWith("file:", System.StringComparison.OrdinalIgnoreCase))
             {
-                // Compared after normalising and ignoring case, so spellings that differ only in
-                // that form count as one file.
-                var n = UrlHelper.Normalize(u);
                 if (!seenFiles.Add(n)) continue;
             }
             unique.Add(st);
